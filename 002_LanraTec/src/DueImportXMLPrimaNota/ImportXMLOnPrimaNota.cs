@@ -9,7 +9,7 @@ using LanraTec;
 using LanraTec.ExtensionMethods;
 using LanraTec.ORM;
 using FatturaElettronica.Common;
-using FatturaElettronica.Common.Enums;
+using DataClassesDueDataContext = LanraTec.ORM.DataClassesDueDataContext;
 using FatturaElettronica.Core;
 using FatturaElettronica.Extensions;
 using FatturaElettronica.Ordinaria;

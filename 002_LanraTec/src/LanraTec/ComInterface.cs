@@ -10,7 +10,6 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices;
 
 using FatturaElettronica;
-using Utility;
 
 using System.Data;
 using System.Data.SqlClient;

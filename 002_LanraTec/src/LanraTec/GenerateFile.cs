@@ -53,7 +53,7 @@ namespace LanraTec
         /// </summary>
         private string GetImpostazioni(string NomeImpostazione)
         {
-            using (DataClassesDueDataContext context = new DataClassesDueDataContext(_connectionString))
+            using (ORM.DataClassesDueDataContext context = new ORM.DataClassesDueDataContext(_connectionString))
             {
                 if (tabImpostazioni == null) tabImpostazioni = context.tabImpostazionis.ToList();
 
@@ -75,7 +75,7 @@ namespace LanraTec
             try
             {
 
-                using (DataClassesDueDataContext context = new DataClassesDueDataContext(_connectionString))
+                using (ORM.DataClassesDueDataContext context = new ORM.DataClassesDueDataContext(_connectionString))
                 {
 
                     bool bArrotondaTag = GetImpostazioni("FE_ArrotondaTotaleConTagSpecifico") == "1";
@@ -825,7 +825,7 @@ namespace LanraTec
         /// <param name="datiTrasmissione"></param>
         /// <param name="FE_Cedente"></param>
         /// <param name="dbCedenteForzato"></param>
-        private void CedentePrestatoreForzato(DataClassesDueDataContext context, FatturaOrdinaria fattura, DatiTrasmissione datiTrasmissione, CedentePrestatore FE_Cedente, tabClienti dbCedenteForzato)
+        private void CedentePrestatoreForzato(ORM.DataClassesDueDataContext context, FatturaOrdinaria fattura, DatiTrasmissione datiTrasmissione, CedentePrestatore FE_Cedente, tabClienti dbCedenteForzato)
         {
             // The country ISO code is looked up by the customer's Stato description. A missing
             // match stops generation.
@@ -940,7 +940,7 @@ namespace LanraTec
         /// <param name="fattura"></param>
         /// <param name="datiTrasmissione"></param>
         /// <param name="FE_CessComm"></param>
-        private void CessionarioCommittenteClienteFattura(DataClassesDueDataContext context, tabClienti dbCliente, FatturaOrdinaria fattura, DatiTrasmissione datiTrasmissione, CessionarioCommittente FE_CessComm)
+        private void CessionarioCommittenteClienteFattura(ORM.DataClassesDueDataContext context, tabClienti dbCliente, FatturaOrdinaria fattura, DatiTrasmissione datiTrasmissione, CessionarioCommittente FE_CessComm)
         {
             // Same country lookup as the cedente, but San Marino is handled like Italy.
             string strNazioneCode = context.tabStatis.FirstOrDefault(ci => ci.Descrizione == dbCliente.Stato)?.CodiceISO ?? "";
@@ -1108,7 +1108,7 @@ namespace LanraTec
         }
 
         private void ElaborazioneCorpoFattura(tabTestateFatture doc, FatturaOrdinaria fattura, List<DatiRiepilogo> riepilogo, ref int numeroLinea,
-            DataClassesDueDataContext ctx, bool dbCliente_isPubblicaAmministrazione, DatiGeneraliDocumento feBodyDatiDoc,
+            ORM.DataClassesDueDataContext ctx, bool dbCliente_isPubblicaAmministrazione, DatiGeneraliDocumento feBodyDatiDoc,
             EnmGestioneRigaDescrittiva gestioneRigaDescrittiva, bool bInserisciSpeseBolloInCorpoFattura, tabClienti dbClienteFattura)
         {
             tabTestateFatture dbTestataFattura = doc;
@@ -1487,7 +1487,7 @@ namespace LanraTec
         /// amounts to MyTotals. Returns the next free line number.
         /// </summary>
         private int NuovaLineaArticolo(FatturaOrdinaria fattura, List<DatiRiepilogo> riepilogo, int numeroLinea,
-            DataClassesDueDataContext ctx, bool dbCliente_isPubblicaAmministrazione, decimal[,] MyTotals, string[] MyTotalsCodiceIva, List<string> ListaDDT,
+            ORM.DataClassesDueDataContext ctx, bool dbCliente_isPubblicaAmministrazione, decimal[,] MyTotals, string[] MyTotalsCodiceIva, List<string> ListaDDT,
             tabDettaglioFatture riga, bool bAggiungiPrezzoUnitarioIvatoInAltriDatiGestionali, bool bForzaScontoInScontoMaggiorazione)
         {
             int iQtaDefaultIncaseOfError = 1;
@@ -1801,7 +1801,7 @@ namespace LanraTec
         /// depending on the setting. Returns the next free line number.
         /// </summary>
         private int NuovaLineaDescrittiva(FatturaOrdinaria fattura, List<DatiRiepilogo> riepilogo, int numeroLinea,
-            DataClassesDueDataContext ctx, DatiGeneraliDocumento feBodyDatiDoc, EnmGestioneRigaDescrittiva gestioneRigaDescrittiva,
+            ORM.DataClassesDueDataContext ctx, DatiGeneraliDocumento feBodyDatiDoc, EnmGestioneRigaDescrittiva gestioneRigaDescrittiva,
             IQueryable<tabDettaglioFatture> listaRighe, List<string> ListaDDT, tabDettaglioFatture riga)
         {
             int iQtaDefaultIncaseOfError = 1;
