@@ -1,0 +1,12 @@
+namespace DueImportXMLPrimaNota
+{
+    /// <summary>
+    /// One invoice file found for import, with the outcome of its check.
+    /// </summary>
+    public class DTOFileXml
+    {
+        public string CompletePathAndFileName { get; set; }
+        public bool IsOk { get; set; }
+        public string ErrorString { get; set; }
+    }
+}
