@@ -1,0 +1,229 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml;
+using FatturaElettronica.Ordinaria;
+using VelroVel.VATChecker;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LanraTec.Tests
+{
+    /// <summary>One test per job, through ComInterface as the host calls it.</summary>
+    public class LavoriTests
+    {
+        private static string Data(string file) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", file);
+
+        /// <summary>A folder as the import and download jobs expect it: Xml\, Xml\Imported\, Html\; returned with a final backslash.</summary>
+        private static string CartellaFE()
+        {
+            string dir = StandIn.TempDir();
+            Directory.CreateDirectory(Path.Combine(dir, "Xml", "Imported"));
+            Directory.CreateDirectory(Path.Combine(dir, "Html"));
+            return dir + "\\";
+        }
+
+        /// <summary>The items of a returned Vb6Collection, enumerated as VBA's For Each does.</summary>
+        internal static System.Collections.Generic.List<T> Elementi<T>(object collezione) =>
+            ((System.Collections.IEnumerable)collezione).Cast<T>().ToList();
+
+        private static string InviaPagato(Db db, Portale portale)
+        {
+            string esito = "";
+            ControlloCrediti.CreditiAcquistati = true;
+            try { return new ComInterface().InviaFatturaElettronica(1, db.ConnectionString, Portale.Utente, Portale.Password, "", ref esito); }
+            finally { ControlloCrediti.CreditiAcquistati = false; }
+        }
+
+        [Fact]
+        public void Esporta_scrive_un_file_FatturaPA_con_i_dati_della_fattura()
+        {
+            using (var db = new Db())
+            {
+                Dati.FatturaUno(db);
+                string path = Path.Combine(StandIn.TempDir(), "fattura.xml");
+
+                Assert.Equal("OK", new ComInterface().EsportaXMLFatturaElettronica(1, db.ConnectionString, path));
+
+                var fattura = new FatturaOrdinaria();
+                using (var r = XmlReader.Create(path)) fattura.ReadXml(r);
+                var body = fattura.FatturaElettronicaBody[0];
+                Assert.Equal("FPR12", fattura.FatturaElettronicaHeader.DatiTrasmissione.FormatoTrasmissione);
+                Assert.Equal("09876543217", fattura.FatturaElettronicaHeader.CessionarioCommittente.DatiAnagrafici.IdFiscaleIVA.IdCodice);
+                Assert.Equal("FE/42", body.DatiGenerali.DatiGeneraliDocumento.Numero);
+                Assert.Equal(new DateTime(2026, 3, 5), body.DatiGenerali.DatiGeneraliDocumento.Data);
+                Assert.Equal(354.00m, body.DatiGenerali.DatiGeneraliDocumento.ImportoTotaleDocumento);
+                Assert.Equal(new[] { "Trapano a percussione", "Manuale d'uso" }, body.DatiBeniServizi.DettaglioLinee.Select(l => l.Descrizione));
+                Assert.Equal(new[] { 44.00m, 10.00m }, body.DatiBeniServizi.DatiRiepilogo.Select(r => r.Imposta));
+                var pagamento = body.DatiPagamento.Single().DettaglioPagamento.Single();
+                Assert.Equal("MP05", pagamento.ModalitaPagamento);
+                Assert.Equal(354.00m, pagamento.ImportoPagamento);
+            }
+        }
+
+        [Fact]
+        public void Invia_si_ferma_al_controllo_crediti_e_con_i_crediti_ottiene_un_IdSdi()
+        {
+            using (var db = new Db())
+            using (var portale = new Portale())
+            {
+                Dati.FatturaUno(db);
+                string esito = "";
+                Assert.Equal("", new ComInterface().InviaFatturaElettronica(1, db.ConnectionString, Portale.Utente, Portale.Password, "", ref esito));
+                Assert.Contains("Crediti fatturazione elettronica non disponibili per la partita IVA 12345678903", esito);
+
+                Assert.True(long.Parse(InviaPagato(db, portale)) > 0);
+            }
+        }
+
+        [Fact]
+        public void Stato_delle_fatture_attive_elenca_la_fattura_inviata_con_il_suo_esito()
+        {
+            using (var db = new Db())
+            using (var portale = new Portale())
+            {
+                Dati.FatturaUno(db);
+                string idSdi = InviaPagato(db, portale);
+
+                var stati = Elementi<DTOFatturaElettronicaAttivaAnswer>(new ComInterface().GetStatoFattureAttiveXgg(db.ConnectionString, Portale.Utente, Portale.Password, "", 10));
+
+                Assert.Equal(idSdi, Assert.Single(stati).IdSdi);
+                Assert.StartsWith("RC", stati[0].MessaggioEsito);
+            }
+        }
+
+        [Fact]
+        public void Situazione_crediti_conta_fatture_inviate_e_ricevute_per_cliente_e_mese()
+        {
+            using (var db = new Db())
+            using (var portale = new Portale())
+            {
+                Dati.FatturaUno(db);
+                InviaPagato(db, portale);
+                portale.Ricevi("passiva.xml");
+
+                var righe = Elementi<DTORisultatiCreditiFE>(new ComInterface().GetSituazioneCreditiFattureElettroniche(db.ConnectionString, Portale.Utente, Portale.Password, "",
+                    DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1)));
+
+                var riga = Assert.Single(righe);
+                Assert.Equal("12345678903", riga.PartitaIva);
+                Assert.Equal("1", riga.AttiveTotaleFatture);
+                Assert.Equal("1", riga.PassiveTotaleFatture);
+            }
+        }
+
+        [Fact]
+        public void Elenco_fatture_passive_scarica_solo_con_i_crediti_e_una_volta_sola()
+        {
+            using (var db = new Db())
+            using (var portale = new Portale())
+            {
+                portale.Ricevi("passiva.xml");
+                string dir = CartellaFE();
+                var com = new ComInterface();
+                Func<bool> scarica = () => com.GetElencoFatturePassive(db.ConnectionString, Portale.Utente, Portale.Password, "", dir, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FatturaPA.xsl"), 30);
+
+                Assert.False(scarica());
+                Assert.Empty(Directory.GetFiles(Path.Combine(dir, "Xml")));
+
+                ControlloCrediti.CreditiAcquistati = true;
+                try
+                {
+                    Assert.True(scarica());
+                    string xml = Assert.Single(Directory.GetFiles(Path.Combine(dir, "Xml")));
+                    Assert.EndsWith("Ferramenta Verdi SrlIT01234567890_00001.xml", xml);
+                    Assert.Contains("Viti autofilettanti", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(dir, "Html")))));
+                    Assert.False(scarica());
+                }
+                finally { ControlloCrediti.CreditiAcquistati = false; }
+            }
+        }
+
+        [Fact]
+        public void Importazione_automatica_registra_la_fattura_e_la_sposta_tra_le_importate()
+        {
+            using (var db = new Db())
+            {
+                string dir = CartellaFE();
+                File.Copy(Data("passiva.xml"), Path.Combine(dir, "Xml", "passiva.xml"));
+
+                Assert.True(new ComInterface().ImportAutomaticoFatturePassive(db.ConnectionString, dir, out string res, out string inner), res);
+
+                Assert.True(File.Exists(Path.Combine(dir, "Xml", "Imported", "passiva.xml")));
+                Assert.True(File.Exists(Path.Combine(dir, "Html", "passiva.html")));
+                Assert.Equal("118/A", db.Scalar("SELECT NumeroDocumento FROM tabPrimaNota_Intestazione"));
+                Assert.Equal("FERRAMENTA VERDI SRL", ((string)db.Scalar("SELECT RagioneSociale1 FROM tabClienti WHERE PartitaIva = '01234567890' AND Fornitore = 1")).ToUpper());
+                Assert.Equal(3, db.Scalar("SELECT COUNT(*) FROM tabPrimaNota_Conti"));
+                Assert.Equal(183.00m, db.Scalar("SELECT ImportoPagamento FROM tabScadenzePagamenti"));
+            }
+        }
+
+        [Fact]
+        public void Importazione_con_la_finestra_importa_solo_i_file_scelti()
+        {
+            using (var db = new Db())
+            {
+                string dir = CartellaFE();
+                File.Copy(Data("passiva.xml"), Path.Combine(dir, "Xml", "a.xml"));
+                File.Copy(Data("passiva.xml"), Path.Combine(dir, "Xml", "b.xml"));
+                bool ok = false;
+                var lavoro = new Thread(() => ok = new ComInterface().ImportFatturePassive(db.ConnectionString, dir, out _, out _));
+                lavoro.Start();
+
+                Xdotool("Importazione fatture passive", "space", "Return");   // spunta il primo file, poi Importa
+                Xdotool("Importazione completata", "Return");                  // chiude il messaggio finale
+                Assert.True(lavoro.Join(TimeSpan.FromSeconds(60)));
+
+                Assert.True(ok);
+                Assert.True(File.Exists(Path.Combine(dir, "Xml", "Imported", "a.xml")));
+                Assert.True(File.Exists(Path.Combine(dir, "Xml", "b.xml")));
+                Assert.Equal(1, db.Scalar("SELECT COUNT(*) FROM tabPrimaNota_Intestazione"));
+            }
+        }
+
+        /// <summary>Waits for the window with that title under Xvfb, then types the keys.</summary>
+        private static void Xdotool(string titolo, params string[] tasti)
+        {
+            for (int i = 0; i < 120 && Esegui("xdotool", "search --name \"" + titolo + "\"") != 0; i++) Thread.Sleep(500);
+            foreach (string tasto in tasti)
+            {
+                Thread.Sleep(700);
+                Esegui("xdotool", "key " + tasto);
+            }
+        }
+
+        private static int Esegui(string programma, string argomenti)
+        {
+            using (var p = Process.Start(new ProcessStartInfo(programma, argomenti) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        [Fact]
+        public void Html_della_fattura_passiva_mostra_parti_righe_e_totale()
+        {
+            string html = Path.Combine(StandIn.TempDir(), "f.html");
+            new ComInterface().CreaHtmlFatturaPassiva(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FatturaPA.xsl"), Data("passiva.xml"), html);
+
+            string testo = File.ReadAllText(html);
+            Assert.Contains("Ferramenta Verdi Srl", testo);
+            Assert.Contains("Lanra Srl", testo);
+            Assert.Contains("Viti autofilettanti", testo);
+            Assert.Contains("183,00", testo);
+        }
+
+        [Fact]
+        public void Controllo_crediti_risponde_non_pagato()
+        {
+            var risposta = new ComInterface().CheckCrediti("12345678903", "info@lanra.example");
+            Assert.False(risposta.IsAuthorized);
+            Assert.Contains("12345678903", risposta.UnauthorizedMessage);
+        }
+    }
+}
