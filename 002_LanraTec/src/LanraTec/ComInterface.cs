@@ -269,7 +269,7 @@ namespace LanraTec
                 //Finito
                 if (!autoImport)
                 {
-                    switch (lista.Count)
+                    switch (listaDati.Count(d => d.IsOk))
                     {
                         case 0:
                             MessageBox.Show("Nessuna fattura importata.", "Importazione non effettuata", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -280,7 +280,7 @@ namespace LanraTec
                         default:
                             MessageBox.Show(string.Format("Sono state importate correttamente {0} fatture. " +
                                                          "Le fatture sono state spostate in {1}.",
-                                lista.Count,
+                                listaDati.Count(d => d.IsOk),
                                 importFile), "Importazione completata", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             break;
                     }

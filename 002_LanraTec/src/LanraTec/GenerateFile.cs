@@ -1564,7 +1564,7 @@ namespace LanraTec
                 });
             }
 
-            dettaglioLinee.Quantita = (decimal)riga.Quantita2;
+            dettaglioLinee.Quantita = (decimal?)riga.Quantita2;
             dettaglioLinee.UnitaMisura = riga.UM2;
             dettaglioLinee.AliquotaIVA = (decimal)riga.AliquotaIva;
 
