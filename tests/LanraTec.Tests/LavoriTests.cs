@@ -30,11 +30,11 @@ namespace LanraTec.Tests
         internal static System.Collections.Generic.List<T> Elementi<T>(object collezione) =>
             ((System.Collections.IEnumerable)collezione).Cast<T>().ToList();
 
-        private static string InviaPagato(Db db, Portale portale)
+        private static string InviaPagato(Db db, Portale portale, string password = Portale.Password)
         {
             string esito = "";
             ControlloCrediti.CreditiAcquistati = true;
-            try { return new ComInterface().InviaFatturaElettronica(1, db.ConnectionString, Portale.Utente, Portale.Password, "", ref esito); }
+            try { return new ComInterface().InviaFatturaElettronica(1, db.ConnectionString, Portale.Utente, password, "", ref esito) + esito; }
             finally { ControlloCrediti.CreditiAcquistati = false; }
         }
 
@@ -75,7 +75,8 @@ namespace LanraTec.Tests
                 Assert.Equal("", new ComInterface().InviaFatturaElettronica(1, db.ConnectionString, Portale.Utente, Portale.Password, "", ref esito));
                 Assert.Contains("Crediti fatturazione elettronica non disponibili per la partita IVA 12345678903", esito);
 
-                Assert.True(long.Parse(InviaPagato(db, portale)) > 0);
+                Assert.StartsWith("Errore accesso portale 2CSolutions", InviaPagato(db, portale, "sbagliata"));
+                Assert.Matches(@"^\d+ ", InviaPagato(db, portale));
             }
         }
 
@@ -86,7 +87,7 @@ namespace LanraTec.Tests
             using (var portale = new Portale())
             {
                 Dati.FatturaUno(db);
-                string idSdi = InviaPagato(db, portale);
+                string idSdi = InviaPagato(db, portale).Split(' ')[0];
 
                 var stati = Elementi<DTOFatturaElettronicaAttivaAnswer>(new ComInterface().GetStatoFattureAttiveXgg(db.ConnectionString, Portale.Utente, Portale.Password, "", 10));
 
