@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.IO;
 using System.Text.RegularExpressions;
 using DueImportXMLPrimaNota;
@@ -11,7 +10,7 @@ namespace LanraTec.Tests
     /// <summary>The rules of the received-invoice import into the journal (ImportXMLOnPrimaNota).</summary>
     public class ImportTests
     {
-        private static readonly string Passiva = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "passiva.xml"));
+        private static readonly string Passiva = File.ReadAllText(StandIn.Data("passiva.xml"));
 
         /// <summary>passiva.xml with another document type and number.</summary>
         private static string Variante(string tipo, string numero = "118/A") =>
@@ -22,25 +21,6 @@ namespace LanraTec.Tests
         {
             if (file == null) File.WriteAllText(file = Path.Combine(StandIn.TempDir(), "f.xml"), xml);
             return Assert.Single(new ImportXMLOnPrimaNota(db.ConnectionString).LoadListaFiles(new List<string> { file }, bollettario));
-        }
-
-        /// <summary>Each row as its columns joined by "|".</summary>
-        private static List<string> Righe(Db db, string sql)
-        {
-            var righe = new List<string>();
-            using (var cn = new SqlConnection(db.ConnectionString))
-            using (var cmd = new SqlCommand(sql, cn))
-            {
-                cn.Open();
-                using (var r = cmd.ExecuteReader())
-                    while (r.Read())
-                    {
-                        var valori = new object[r.FieldCount];
-                        r.GetValues(valori);
-                        righe.Add(string.Join("|", valori));
-                    }
-            }
-            return righe;
         }
 
         [Fact]
@@ -62,7 +42,7 @@ namespace LanraTec.Tests
                 Assert.Equal("Ferramenta Verdi Srl", db.Scalar("SELECT RagioneSociale1 FROM tabClienti WHERE idCliente = @p0", nuovo));
                 Assert.Equal("Verdi cliente", db.Scalar("SELECT RagioneSociale1 FROM tabClienti WHERE idCliente = 20"));
                 Assert.Equal(new[] { nuovo + "|118/A", nuovo + "|119/A" },
-                    Righe(db, "SELECT idCliente, NumeroDocumento FROM tabPrimaNota_Intestazione ORDER BY NumeroDocumento"));
+                    db.Righe("SELECT idCliente, NumeroDocumento FROM tabPrimaNota_Intestazione ORDER BY NumeroDocumento"));
             }
         }
 
@@ -75,17 +55,17 @@ namespace LanraTec.Tests
 
                 int id = Convert.ToInt32(db.Scalar("SELECT idCliente FROM tabClienti WHERE Fornitore = 1"));
                 string sotto = id.ToString().PadLeft(4, '0');
-                Assert.Equal("2|NOTA CREDITO", Assert.Single(Righe(db, "SELECT idCausaleContabile, Descrizione FROM tabPrimaNota_Intestazione")));
+                Assert.Equal("2|NOTA CREDITO", Assert.Single(db.Righe("SELECT idCausaleContabile, Descrizione FROM tabPrimaNota_Intestazione")));
                 Assert.Equal(new[]
                 {
                     "1|1|1|D|183|0400|0000|" + sotto + "|Ferramenta Verdi Srl",
                     "2|2|2|A|150|0600|0001|0001|Merci c/acquisti",
                     "3|3|3|A|33|0300|0001|0001|Iva su acquisti"
-                }, Righe(db, "SELECT Riga, idConto, idImputazione, DareAvere, Importo, Mastro, Conto, SottoConto, DenominazioneConto FROM tabPrimaNota_Conti ORDER BY Riga"));
+                }, db.Righe("SELECT Riga, idConto, idImputazione, DareAvere, Importo, Mastro, Conto, SottoConto, DenominazioneConto FROM tabPrimaNota_Conti ORDER BY Riga"));
                 string descrizione = (string)db.Scalar("SELECT Descrizione FROM tabPrimaNota_Conti WHERE Riga = 1");
                 Assert.StartsWith("NOTA CREDITO NR. 118/A DEL ", descrizione);
                 Assert.EndsWith(", FOR:" + id + "-Ferramenta Verdi Srl", descrizione);
-                Assert.Equal("22|22|150|33|183", Assert.Single(Righe(db, "SELECT CodiceIva, AliquotaIva, Imponibile, Iva, Importo FROM tabPrimaNota_Importi")));
+                Assert.Equal("22|22|150|33|183", Assert.Single(db.Righe("SELECT CodiceIva, AliquotaIva, Imponibile, Iva, Importo FROM tabPrimaNota_Importi")));
             }
         }
 
@@ -103,7 +83,7 @@ namespace LanraTec.Tests
                 db.Exec("INSERT INTO dbo.tabCausaliContabili (ID, Descrizione, CodiceTipoDocumentoFE) VALUES (1, N'Autofattura fornitore', 'TD20')");
                 Assert.True(Importa(db, Variante("TD20")).IsOk);
 
-                Assert.Equal("1|Autofattura fornitore", Assert.Single(Righe(db, "SELECT idCausaleContabile, Descrizione FROM tabPrimaNota_Intestazione")));
+                Assert.Equal("1|Autofattura fornitore", Assert.Single(db.Righe("SELECT idCausaleContabile, Descrizione FROM tabPrimaNota_Intestazione")));
                 Assert.Equal(3, db.Scalar("SELECT COUNT(*) FROM tabPrimaNota_Conti"));
             }
         }
@@ -118,9 +98,9 @@ namespace LanraTec.Tests
                 Assert.True(Importa(db, Passiva, "ALTRO").IsOk);
                 Assert.True(Importa(db, Passiva, "ALTRO").IsOk);
 
-                Assert.Equal("ALTRO|1|42", Assert.Single(Righe(db, "SELECT Bollettario, Numerazione, Protocollo FROM tabPrimaNota_Intestazione")));
+                Assert.Equal("ALTRO|1|42", Assert.Single(db.Righe("SELECT Bollettario, Numerazione, Protocollo FROM tabPrimaNota_Intestazione")));
                 Assert.Equal(new[] { "2026|REGC_2|42|FE", DateTime.Now.Year + "|PN_Numeraz|1|FE" },
-                    Righe(db, "SELECT AnnoProgressivo, Causale, Numero, Prefisso FROM tabProgressivi ORDER BY Causale DESC"));
+                    db.Righe("SELECT AnnoProgressivo, Causale, Numero, Prefisso FROM tabProgressivi ORDER BY Causale DESC"));
                 Assert.Equal(1, db.Scalar("SELECT COUNT(*) FROM tabScadenzePagamenti"));
             }
         }
@@ -131,12 +111,12 @@ namespace LanraTec.Tests
             using (var db = new Db())
             {
                 string file = Path.Combine(StandIn.TempDir(), "IT01234567890_00001.xml.p7m");
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "passiva.xml.p7m"), file);
+                File.Copy(StandIn.Data("passiva.xml.p7m"), file);
 
                 var esito = Importa(db, file: file);
 
                 Assert.True(esito.IsOk, esito.ErrorString);
-                Assert.Equal("118/A|IT01234567890_00001.xml", Assert.Single(Righe(db, "SELECT NumeroDocumento, NomeFileXmlFatturaElettronica FROM tabPrimaNota_Intestazione")));
+                Assert.Equal("118/A|IT01234567890_00001.xml", Assert.Single(db.Righe("SELECT NumeroDocumento, NomeFileXmlFatturaElettronica FROM tabPrimaNota_Intestazione")));
                 Assert.Equal("Viti autofilettanti 4x40 (conf. 500)", db.Scalar("SELECT Descrizione FROM tabPrimaNota_Dettagli"));
             }
         }
@@ -148,7 +128,7 @@ namespace LanraTec.Tests
             {
                 Assert.True(Importa(db, Regex.Replace(Passiva, "<DatiPagamento>.*</DatiPagamento>", "", RegexOptions.Singleline)).IsOk);
 
-                Assert.Equal("1|6|True|" + new DateTime(2026, 2, 10), Assert.Single(Righe(db, "SELECT IdPagamento, idTipologiaPagamento, isFornitore, DataPagamento FROM tabScadenzePagamenti")));
+                Assert.Equal("1|6|True|" + new DateTime(2026, 2, 10), Assert.Single(db.Righe("SELECT IdPagamento, idTipologiaPagamento, isFornitore, DataPagamento FROM tabScadenzePagamenti")));
                 Assert.Equal(183m, db.Scalar("SELECT ImportoPagamento FROM tabScadenzePagamenti"));
             }
         }

@@ -15,8 +15,6 @@ namespace LanraTec.Tests
     /// <summary>One test per job, through ComInterface as the host calls it.</summary>
     public class LavoriTests
     {
-        private static string Data(string file) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", file);
-
         /// <summary>A folder as the import and download jobs expect it: Xml\, Xml\Imported\, Html\; returned with a final backslash.</summary>
         private static string CartellaFE()
         {
@@ -149,7 +147,7 @@ namespace LanraTec.Tests
             using (var db = new Db())
             {
                 string dir = CartellaFE();
-                File.Copy(Data("passiva.xml"), Path.Combine(dir, "Xml", "passiva.xml"));
+                File.Copy(StandIn.Data("passiva.xml"), Path.Combine(dir, "Xml", "passiva.xml"));
 
                 Assert.True(new ComInterface().ImportAutomaticoFatturePassive(db.ConnectionString, dir, out string res, out string inner), res);
 
@@ -168,8 +166,8 @@ namespace LanraTec.Tests
             using (var db = new Db())
             {
                 string dir = CartellaFE();
-                File.Copy(Data("passiva.xml"), Path.Combine(dir, "Xml", "a.xml"));
-                File.Copy(Data("passiva.xml"), Path.Combine(dir, "Xml", "b.xml"));
+                File.Copy(StandIn.Data("passiva.xml"), Path.Combine(dir, "Xml", "a.xml"));
+                File.Copy(StandIn.Data("passiva.xml"), Path.Combine(dir, "Xml", "b.xml"));
                 bool ok = false;
                 var lavoro = new Thread(() => ok = new ComInterface().ImportFatturePassive(db.ConnectionString, dir, out _, out _));
                 lavoro.Start();
@@ -210,7 +208,7 @@ namespace LanraTec.Tests
         public void Html_della_fattura_passiva_mostra_parti_righe_e_totale()
         {
             string html = Path.Combine(StandIn.TempDir(), "f.html");
-            new ComInterface().CreaHtmlFatturaPassiva(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FatturaPA.xsl"), Data("passiva.xml"), html);
+            new ComInterface().CreaHtmlFatturaPassiva(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FatturaPA.xsl"), StandIn.Data("passiva.xml"), html);
 
             string testo = File.ReadAllText(html);
             Assert.Contains("Ferramenta Verdi Srl", testo);

@@ -19,7 +19,7 @@ namespace LanraTec.Tests
         }
 
         public void Ricevi(string file) =>
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", file), Path.Combine(Cartella, "inbox", "IT01234567890_00001.xml"));
+            File.Copy(StandIn.Data(file), Path.Combine(Cartella, "inbox", "IT01234567890_00001.xml"));
 
         public void Dispose() => _server.Dispose();
     }

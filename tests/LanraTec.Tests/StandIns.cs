@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
@@ -42,6 +43,9 @@ namespace LanraTec.Tests
             }
         }
 
+        /// <summary>A file of the test data folder (Data/ beside the test assembly).</summary>
+        public static string Data(string file) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", file);
+
         public static string TempDir()
         {
             string d = Path.Combine(Path.GetTempPath(), "lanratec-" + Guid.NewGuid().ToString("N"));
@@ -75,23 +79,29 @@ namespace LanraTec.Tests
             string dir = StandIn.TempDir();
             _server = new StandIn("SqlServer", Path.Combine(dir, "due.db"),
                 Path.Combine(StandIn.Root, "002_LanraTec", "data", "schema.sql"),
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "base.sql"));
+                StandIn.Data("base.sql"));
             ConnectionString = "Data Source=127.0.0.1," + _server.Port + ";Initial Catalog=DUE;User ID=sa;Password=x;Encrypt=False;Connect Timeout=20";
         }
 
-        public int Exec(string sql, params object[] values)
-        {
-            using (var cn = new SqlConnection(ConnectionString))
-            using (var cmd = new SqlCommand(sql, cn))
-            {
-                cn.Open();
-                for (int i = 0; i < values.Length; i++)
-                    cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
-                return cmd.ExecuteNonQuery();
-            }
-        }
+        public int Exec(string sql, params object[] values) => Esegui(sql, values, cmd => cmd.ExecuteNonQuery());
 
-        public object Scalar(string sql, params object[] values)
+        public object Scalar(string sql, params object[] values) => Esegui(sql, values, cmd => cmd.ExecuteScalar());
+
+        /// <summary>Each row of the query as its columns joined by "|".</summary>
+        public List<string> Righe(string sql) => Esegui(sql, new object[0], cmd =>
+        {
+            var righe = new List<string>();
+            using (var r = cmd.ExecuteReader())
+                while (r.Read())
+                {
+                    var valori = new object[r.FieldCount];
+                    r.GetValues(valori);
+                    righe.Add(string.Join("|", valori));
+                }
+            return righe;
+        });
+
+        private T Esegui<T>(string sql, object[] values, Func<SqlCommand, T> esegui)
         {
             using (var cn = new SqlConnection(ConnectionString))
             using (var cmd = new SqlCommand(sql, cn))
@@ -99,7 +109,7 @@ namespace LanraTec.Tests
                 cn.Open();
                 for (int i = 0; i < values.Length; i++)
                     cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
-                return cmd.ExecuteScalar();
+                return esegui(cmd);
             }
         }
 

@@ -28,7 +28,7 @@ namespace LanraTec.Tests
         private static FatturaOrdinaria Fattura()
         {
             var f = new FatturaOrdinaria();
-            using (var r = XmlReader.Create(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "passiva.xml"), new XmlReaderSettings { IgnoreWhitespace = true }))
+            using (var r = XmlReader.Create(StandIn.Data("passiva.xml"), new XmlReaderSettings { IgnoreWhitespace = true }))
                 f.ReadXml(r);
             return f;
         }
