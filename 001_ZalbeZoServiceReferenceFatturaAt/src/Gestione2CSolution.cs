@@ -14,25 +14,25 @@ namespace ZalbeZo
     /// </summary>
     public class Gestione2CSolution
     {
-        private readonly string user;
-        private readonly string password;
-        private readonly string codiceUfficio;
+        private readonly string _user;
+        private readonly string _password;
+        private readonly string _codiceUfficio;
 
         public Gestione2CSolution(string user, string password, string codiceUfficio)
         {
-            this.user = user;
-            this.password = password;
-            this.codiceUfficio = codiceUfficio;
+            _user = user;
+            _password = password;
+            _codiceUfficio = codiceUfficio;
         }
 
         public DatiFattura[] GetFatturePassive(int numeroGiorni)
         {
-            return Chiama(CreaClientPassiva(), c => c.GetInvoicesLastDays(user, password, numeroGiorni));
+            return Chiama(CreaClientPassiva(), c => c.GetInvoicesLastDays(_user, _password, numeroGiorni));
         }
 
         public Fattura GetFatturaPassiva(long idSdi)
         {
-            return Chiama(CreaClientPassiva(), c => c.GetInvoice(user, password, idSdi));
+            return Chiama(CreaClientPassiva(), c => c.GetInvoice(_user, _password, idSdi));
         }
 
         /// <param name="fattura">il file FatturaPA da inviare</param>
@@ -40,22 +40,22 @@ namespace ZalbeZo
         /// <param name="inviaEmail">se il portale deve inviare la copia di cortesia</param>
         public SendInvoiceResponse SendFatturaAttiva(byte[] fattura, string emailCliente, bool inviaEmail)
         {
-            return Chiama(CreaClientAttiva(), c => c.SendElectronicInvoice(user, password, codiceUfficio, fattura, emailCliente, inviaEmail));
+            return Chiama(CreaClientAttiva(), c => c.SendElectronicInvoice(_user, _password, _codiceUfficio, fattura, emailCliente, inviaEmail));
         }
 
         public ElectronicInvoiceResponse GetStatoFattureAttive(int numGiorni)
         {
-            return Chiama(CreaClientAttiva(), c => c.GetElectronicInvoicesStateLastDays(user, password, codiceUfficio, numGiorni));
+            return Chiama(CreaClientAttiva(), c => c.GetElectronicInvoicesStateLastDays(_user, _password, _codiceUfficio, numGiorni));
         }
 
         public ElectronicInvoiceStateCountersResponse GetConteggiFatture(DateTime dataInizio, DateTime dataFine)
         {
-            return Chiama(CreaClientAttiva(), c => c.GetElectronicInvoiceStateCounters(user, password, dataInizio, dataFine));
+            return Chiama(CreaClientAttiva(), c => c.GetElectronicInvoiceStateCounters(_user, _password, dataInizio, dataFine));
         }
 
         public void SendCreditiUtilizzatiToServer(string partitaIva, string versione)
         {
-            Chiama(CreaClientAttiva(), c => { c.SendUsedCredits(user, password, partitaIva, versione); return true; });
+            Chiama(CreaClientAttiva(), c => { c.SendUsedCredits(_user, _password, partitaIva, versione); return true; });
         }
 
         private static FatturaAttivaServiceClient CreaClientAttiva()

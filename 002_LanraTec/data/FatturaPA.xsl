@@ -9,19 +9,6 @@
     <!-- niente <head> esplicito: con <head> il motore aggiunge un META con la codifica della stringa di uscita (utf-16), mentre il file si scrive in UTF-8 -->
     <meta http-equiv="Content-Type" content="text/html; charset=utf-8"/>
     <title>Fattura <xsl:value-of select="/*/FatturaElettronicaBody[1]/DatiGenerali/DatiGeneraliDocumento/Numero"/></title>
-    <style type="text/css">
-      body{font-family:Arial,Helvetica,sans-serif;font-size:13px;color:#222;margin:20px;}
-      h1{font-size:20px;margin:16px 0 8px 0;}
-      h2{font-size:15px;margin:18px 0 6px 0;border-bottom:1px solid #888;}
-      table{border-collapse:collapse;width:100%;}
-      th{background:#e8e8e8;text-align:left;}
-      th,td{border:1px solid #bbb;padding:3px 6px;vertical-align:top;}
-      td.n,th.n{text-align:right;white-space:nowrap;}
-      table.parti td{border:none;width:50%;padding:0 10px 0 0;}
-      .box{border:1px solid #bbb;padding:6px 8px;}
-      .titolo{font-weight:bold;color:#555;font-size:11px;text-transform:uppercase;}
-      .totale{font-size:16px;font-weight:bold;text-align:right;margin-top:12px;}
-    </style>
     <body>
       <xsl:for-each select="/*[local-name()='FatturaElettronica']">
         <table class="parti">
@@ -56,7 +43,7 @@
 <!-- Un documento (un file puo' contenerne piu' di uno) -->
 <xsl:template match="FatturaElettronicaBody">
   <xsl:variable name="d" select="DatiGenerali/DatiGeneraliDocumento"/>
-  <h1><xsl:call-template name="tipoDocumento"><xsl:with-param name="c" select="$d/TipoDocumento"/></xsl:call-template> n. <xsl:value-of select="$d/Numero"/> del <xsl:call-template name="data"><xsl:with-param name="v" select="$d/Data"/></xsl:call-template></h1>
+  <h1><xsl:value-of select="$d/TipoDocumento"/> n. <xsl:value-of select="$d/Numero"/> del <xsl:call-template name="data"><xsl:with-param name="v" select="$d/Data"/></xsl:call-template></h1>
   <div>Tipo documento: <xsl:value-of select="$d/TipoDocumento"/> - Divisa: <xsl:value-of select="$d/Divisa"/></div>
 
   <h2>Dettaglio</h2>
@@ -95,7 +82,7 @@
       <tr><th>Modalit&#224;</th><th>Scadenza</th><th class="n">Importo</th><th>IBAN</th></tr>
       <xsl:for-each select="DatiPagamento/DettaglioPagamento">
         <tr>
-          <td><xsl:call-template name="modalitaPagamento"><xsl:with-param name="c" select="ModalitaPagamento"/></xsl:call-template></td>
+          <td><xsl:value-of select="ModalitaPagamento"/></td>
           <td><xsl:call-template name="data"><xsl:with-param name="v" select="DataScadenzaPagamento"/></xsl:call-template></td>
           <td class="n"><xsl:value-of select="format-number(ImportoPagamento, '#.##0,00', 'it')"/></td>
           <td><xsl:value-of select="IBAN"/></td>
@@ -116,33 +103,6 @@
 <xsl:template name="data">
   <xsl:param name="v"/>
   <xsl:if test="string-length($v) &gt;= 10"><xsl:value-of select="concat(substring($v, 9, 2), '/', substring($v, 6, 2), '/', substring($v, 1, 4))"/></xsl:if>
-</xsl:template>
-
-<xsl:template name="tipoDocumento">
-  <xsl:param name="c"/>
-  <xsl:choose>
-    <xsl:when test="$c = 'TD01'">Fattura</xsl:when>
-    <xsl:when test="$c = 'TD02'">Acconto/anticipo su fattura</xsl:when>
-    <xsl:when test="$c = 'TD03'">Acconto/anticipo su parcella</xsl:when>
-    <xsl:when test="$c = 'TD04'">Nota di credito</xsl:when>
-    <xsl:when test="$c = 'TD05'">Nota di debito</xsl:when>
-    <xsl:when test="$c = 'TD06'">Parcella</xsl:when>
-    <xsl:when test="$c = 'TD24'">Fattura differita</xsl:when>
-    <xsl:otherwise>Documento</xsl:otherwise>
-  </xsl:choose>
-</xsl:template>
-
-<xsl:template name="modalitaPagamento">
-  <xsl:param name="c"/>
-  <xsl:value-of select="$c"/>
-  <xsl:choose>
-    <xsl:when test="$c = 'MP01'"> - contanti</xsl:when>
-    <xsl:when test="$c = 'MP02'"> - assegno</xsl:when>
-    <xsl:when test="$c = 'MP05'"> - bonifico</xsl:when>
-    <xsl:when test="$c = 'MP08'"> - carta di pagamento</xsl:when>
-    <xsl:when test="$c = 'MP12'"> - RIBA</xsl:when>
-    <xsl:when test="$c = 'MP19'"> - SEPA Direct Debit</xsl:when>
-  </xsl:choose>
 </xsl:template>
 
 </xsl:stylesheet>

@@ -402,7 +402,7 @@ BEGIN
     RETURN 0;
 END
 GO
--- Adds a column to a table when the table lacks it ('NULL' as @defaultValue = no default).
+-- Adds a column, nullable, to a table when the table lacks it.
 CREATE PROCEDURE due_utils.ConditionallyCreateColumn
     @schemaName SYSNAME,
     @tableName SYSNAME,
@@ -418,17 +418,12 @@ CREATE PROCEDURE due_utils.ConditionallyCreateColumn
 AS
 BEGIN
     SET NOCOUNT ON;
-    IF @addIfMissing = 0 OR COL_LENGTH(QUOTENAME(@schemaName) + N'.' + QUOTENAME(@tableName), @columnName) IS NOT NULL
-        RETURN 0;
-    DECLARE @sql NVARCHAR(MAX) = N'ALTER TABLE ' + QUOTENAME(@schemaName) + N'.' + QUOTENAME(@tableName)
-        + N' ADD ' + QUOTENAME(@columnName) + N' ' + @dataType + ISNULL(N' COLLATE ' + @collation, N'')
-        + N' ' + ISNULL(@nullability, N'NULL');
-    IF @defaultValue IS NOT NULL AND @defaultValue <> N'NULL'
-        SET @sql = @sql + ISNULL(N' CONSTRAINT ' + QUOTENAME(@defaultConstraintName), N'')
-            + N' DEFAULT (' + @defaultValue + N')' + CASE WHEN @withValues = 1 THEN N' WITH VALUES' ELSE N'' END;
-    IF @checkExpression IS NOT NULL
-        SET @sql = @sql + N' CHECK (' + @checkExpression + N')';
-    EXEC sp_executesql @sql;
+    IF COL_LENGTH(QUOTENAME(@schemaName) + N'.' + QUOTENAME(@tableName), @columnName) IS NULL
+    BEGIN
+        DECLARE @sql NVARCHAR(MAX) = N'ALTER TABLE ' + QUOTENAME(@schemaName) + N'.' + QUOTENAME(@tableName)
+            + N' ADD ' + QUOTENAME(@columnName) + N' ' + @dataType + N' NULL';
+        EXEC sp_executesql @sql;
+    END
     RETURN 0;
 END
 GO

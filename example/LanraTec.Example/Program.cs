@@ -14,6 +14,8 @@ namespace LanraTec.Example
     {
         private static int Main(string[] args)
         {
+            // The jobs' messages hold accented letters; without a UTF-8 locale Mono would write them as '?'.
+            Console.OutputEncoding = new System.Text.UTF8Encoding(false);
             if (args.Length == 0)
             {
                 Console.Error.WriteLine("uso: LanraTec.Example <metodo> [argomenti...]");

@@ -12,22 +12,18 @@ namespace FatturaElettronica.Core
     /// <summary>
     /// Reads and writes a whole FatturaPA 1.2 document. Derived classes build and read the root element.
     /// </summary>
-    public abstract class BaseClassSerializable
+    public abstract class DocumentoFatturaPA
     {
         internal abstract XElement ScriviRadice();
         internal abstract void LeggiRadice(XElement radice);
 
-        /// <summary>
-        /// Writes the document into the writer. A writer that has not started yet gets the XML
-        /// declaration; one already inside a document or a fragment gets only the element.
-        /// </summary>
+        /// <summary>Writes the document, with its XML declaration, into the writer.</summary>
         public void WriteXml(XmlWriter w)
         {
             if (w == null) throw new ArgumentNullException(nameof(w));
-            bool documento = w.WriteState == WriteState.Start && w.Settings?.ConformanceLevel != ConformanceLevel.Fragment;
-            if (documento) w.WriteStartDocument();
+            w.WriteStartDocument();
             ScriviRadice().WriteTo(w);
-            if (documento) w.WriteEndDocument();
+            w.WriteEndDocument();
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ using FluentValidation.Results;
 
 namespace FatturaElettronica.Extensions
 {
-    public static class FatturaElettronicaExtensions
+    public static class ValidazioneFattura
     {
         /// <summary>
         /// Checks the invoice against the format's rules. Each failure's PropertyName is the path
@@ -21,16 +21,16 @@ namespace FatturaElettronica.Extensions
             new FatturaOrdinariaValidator().Validate(fattura);
     }
 
-    public static class SignedFileExtensions
+    public static class LetturaFileFirmato
     {
         /// <summary>
         /// Reads a CAdES signed file (.p7m, DER or the same as Base64 text). A file that is not such
-        /// an envelope throws FormatException. With validateSignature the signature itself is
+        /// an envelope throws FormatException. With verificaFirma the signature itself is
         /// checked (not the certificate chain) and a bad one throws CryptographicException.
         /// </summary>
-        public static void ReadXmlSigned(this FatturaOrdinaria fattura, string filePath, bool validateSignature)
+        public static void ReadXmlSigned(this FatturaOrdinaria fattura, string filePath, bool verificaFirma)
         {
-            byte[] contenuto = ContenutoFirmato(File.ReadAllBytes(filePath), validateSignature);
+            byte[] contenuto = ContenutoFirmato(File.ReadAllBytes(filePath), verificaFirma);
             var settings = new XmlReaderSettings { IgnoreWhitespace = true, IgnoreComments = true, IgnoreProcessingInstructions = true };
             using (var r = XmlReader.Create(new MemoryStream(contenuto), settings))
                 fattura.ReadXml(r);

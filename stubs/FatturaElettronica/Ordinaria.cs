@@ -13,7 +13,7 @@ namespace FatturaElettronica.Ordinaria
     /// A FatturaPA 1.2 ordinary invoice: one header and one or more bodies. A fresh instance holds
     /// every sub-object the callers fill; empty ones are left out when written.
     /// </summary>
-    public class FatturaOrdinaria : BaseClassSerializable
+    public class FatturaOrdinaria : DocumentoFatturaPA
     {
         public FatturaElettronicaHeader.FatturaElettronicaHeader FatturaElettronicaHeader { get; set; } = new FatturaElettronicaHeader.FatturaElettronicaHeader();
         public List<FatturaElettronicaBody.FatturaElettronicaBody> FatturaElettronicaBody { get; set; } = new List<FatturaElettronicaBody.FatturaElettronicaBody>();

@@ -306,7 +306,6 @@ namespace FatturaElettronica
         {
             RuleFor(l => l.NumeroLinea).InclusiveBetween(1, 9999)
                 .WithMessage("'Numero Linea' deve essere tra 1 e 9999");
-            RuleFor(l => l.TipoCessionePrestazione).InLista("SC", "PR", "AB", "AC");
             RuleForEach(l => l.CodiceArticolo).ChildRules(c =>
             {
                 c.RuleFor(x => x.CodiceTipo).Obbligatorio().Max(35);
@@ -315,7 +314,6 @@ namespace FatturaElettronica
             RuleFor(l => l.Descrizione).Obbligatorio().Max(1000);
             RuleFor(l => l.UnitaMisura).Max(10);
             RuleForEach(l => l.ScontoMaggiorazione).ChildRules(s => s.RuleFor(x => x.Tipo).Obbligatorio().InLista("SC", "MG"));
-            RuleFor(l => l.Ritenuta).InLista("SI");
             RuleFor(l => l.Natura).NaturaCoerente(l => l.AliquotaIVA).InLista(CodiciFE.Natura);
             RuleFor(l => l.RiferimentoAmministrazione).Max(20);
             RuleForEach(l => l.AltriDatiGestionali).ChildRules(a =>

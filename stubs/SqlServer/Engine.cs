@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 
@@ -420,20 +419,14 @@ CREATE VIEW IF NOT EXISTS ""INFORMATION_SCHEMA.COLUMNS"" AS SELECT 'DUE' AS TABL
             return (int)id;
         }
 
-        /// <summary>due_utils.ConditionallyCreateColumn: adds the column with that type when the table lacks it.</summary>
+        /// <summary>due_utils.ConditionallyCreateColumn: adds the column with that type, nullable, when the table lacks it.</summary>
         void ConditionallyCreateColumn(object[] a)
         {
             string table = Translator.TableName(Str(a[0]), Str(a[1])), column = Str(a[2]), type = Str(a[3]);
-            if (a[7] != null && SqlType.ToLong(a[7]) == 0) return;
             if (Convert.ToInt64(Scalar("SELECT COUNT(*) FROM pragma_table_info(@a0)", table)) == 0)
                 throw new SqlError(208, $"Invalid object name '{Str(a[0])}.{Str(a[1])}'.");
             if (Convert.ToInt64(Scalar("SELECT COUNT(*) FROM pragma_table_info(@a0) WHERE name = @a1 COLLATE NOCASE", table, column)) > 0) return;
-            var def = new StringBuilder(Q(column) + " " + type);
-            if (string.Equals(Str(a[4]), "NOT NULL", StringComparison.OrdinalIgnoreCase)) def.Append(" NOT NULL");
-            string dflt = Str(a[5]);
-            if (dflt != null && !dflt.Equals("NULL", StringComparison.OrdinalIgnoreCase)) def.Append(" DEFAULT (" + dflt + ")");
-            if (Str(a[10]) != null) def.Append(" CHECK (" + Str(a[10]) + ")");
-            Raw("ALTER TABLE " + Q(table) + " ADD COLUMN " + ColumnDef(SqlText.Lex(def.ToString()), out _));
+            Raw("ALTER TABLE " + Q(table) + " ADD COLUMN " + ColumnDef(SqlText.Lex(Q(column) + " " + type), out _));
         }
 
         // ---------------- errors ----------------

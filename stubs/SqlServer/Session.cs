@@ -1,6 +1,6 @@
 // Stand-in for SQL Server (which cannot run here): one client connection speaking TDS 7.4 — PRELOGIN, LOGIN7,
 // SQL batches, RPC (sp_executesql and named procedures) with OUTPUT parameters, transaction-manager requests and
-// ATTENTION — with replies laid out as RUNTIME.md §4 describes for Mono's SqlClient.
+// ATTENTION — with replies laid out as Mono's SqlClient reads them.
 using System;
 using System.Collections.Generic;
 using System.IO;

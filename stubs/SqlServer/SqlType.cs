@@ -82,7 +82,7 @@ namespace SqlServerStandIn
             return new SqlType(bin ? Kind.VarBinary : Kind.NVarChar, len > (bin ? 8000 : 4000) ? -1 : (bin ? 8000 : 4000));
         }
 
-        // ---------- wire format (nullable forms only: RUNTIME §4.5 nullable-flag trap) ----------
+        // ---------- wire format (nullable forms only: SqlClient reads a column without the nullable flag as a fixed type with no length byte) ----------
 
         int DecLen => Prec <= 9 ? 5 : Prec <= 19 ? 9 : Prec <= 28 ? 13 : 17;
         int TimeLen => Scale <= 2 ? 3 : Scale <= 4 ? 4 : 5;

@@ -1,5 +1,5 @@
 // Stand-in for SQL Server (which cannot run here): TDS 7.4 packet framing, a byte buffer that reads the
-// client's messages and builds the server's replies, and the reply tokens (RUNTIME.md §4).
+// client's messages and builds the server's replies, and the reply tokens, laid out as Mono's SqlClient reads them.
 using System;
 using System.IO;
 using System.Text;

@@ -1,7 +1,7 @@
 namespace DueImportXMLPrimaNota
 {
     /// <summary>
-    /// One invoice file found for import, with the outcome of its check.
+    /// One invoice file found for import, with the outcome of its import.
     /// </summary>
     public class DTOFileXml
     {

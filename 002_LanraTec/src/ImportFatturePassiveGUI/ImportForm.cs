@@ -31,11 +31,6 @@ namespace ImportFatturePassiveGUI
         /// </summary>
         public List<string> GetAllInvoicesWithoutShowForm()
         {
-            if (!Directory.Exists(_cartellaXml))
-            {
-                return new List<string>();
-            }
-
             return Directory.GetFiles(_cartellaXml)
                 .Select(Path.GetFileName)
                 .Where(n => n.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) || n.EndsWith(".p7m", StringComparison.OrdinalIgnoreCase))
@@ -57,8 +52,6 @@ namespace ImportFatturePassiveGUI
                 form.Text = "Importazione fatture passive";
                 form.StartPosition = FormStartPosition.CenterScreen;
                 form.ClientSize = new Size(560, 400);
-                form.MinimizeBox = false;
-                form.MaximizeBox = false;
 
                 var etichetta = new Label
                 {
@@ -75,8 +68,6 @@ namespace ImportFatturePassiveGUI
                 {
                     CheckOnClick = true,
                     IntegralHeight = false,
-                    // Un carattere un po' più grande: sotto Mono quello predefinito taglia i "_" dei nomi file.
-                    Font = new Font(FontFamily.GenericSansSerif, 10f),
                     Location = new Point(10, 35),
                     Size = new Size(540, 315),
                     Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right
@@ -90,16 +81,10 @@ namespace ImportFatturePassiveGUI
                     lista.SelectedIndex = 0;
                 }
 
-                var tutti = new Button { Text = "Seleziona tutto", Location = new Point(10, 362), Size = new Size(120, 28), Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
-                tutti.Click += (s, e) => SpuntaTutti(lista, true);
-
-                var nessuno = new Button { Text = "Deseleziona tutto", Location = new Point(140, 362), Size = new Size(120, 28), Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
-                nessuno.Click += (s, e) => SpuntaTutti(lista, false);
-
                 var importa = new Button { Text = "Importa", DialogResult = DialogResult.OK, Location = new Point(350, 362), Size = new Size(95, 28), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
                 var annulla = new Button { Text = "Annulla", DialogResult = DialogResult.Cancel, Location = new Point(455, 362), Size = new Size(95, 28), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
 
-                form.Controls.AddRange(new Control[] { etichetta, lista, tutti, nessuno, importa, annulla });
+                form.Controls.AddRange(new Control[] { etichetta, lista, importa, annulla });
                 form.AcceptButton = importa;
                 form.CancelButton = annulla;
                 form.ActiveControl = lista;
@@ -110,14 +95,6 @@ namespace ImportFatturePassiveGUI
                 }
 
                 return lista.CheckedIndices.Cast<int>().OrderBy(i => i).Select(i => files[i]).ToList();
-            }
-        }
-
-        private static void SpuntaTutti(CheckedListBox lista, bool spunta)
-        {
-            for (int i = 0; i < lista.Items.Count; i++)
-            {
-                lista.SetItemChecked(i, spunta);
             }
         }
     }

@@ -367,7 +367,7 @@ namespace LanraTec
                     if (!crediti.IsAuthorized)
                     {
                         r.IsValid = false;
-                        var fail = new ValidationFailure("Verifica crediti disponibili", "Controllo crediti: " + crediti.UnauthorizedMessage);
+                        var fail = new ValidationFailure(null, "Verifica crediti disponibili", "Controllo crediti: " + crediti.UnauthorizedMessage);
                         r.Errors.Add(fail);
                         returnedEsito = fail.ErrorMessage;
                         return "";
