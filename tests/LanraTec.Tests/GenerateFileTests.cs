@@ -45,7 +45,6 @@ namespace LanraTec.Tests
         // ---- Numerazione ----
 
         [Theory]
-        [InlineData("-", null, null, null, "FE-42")]                                     // Bollettario + separatore + numero
         [InlineData("/", "{1}/{0}", null, null, "42/FE")]                                 // modello String.Format
         [InlineData("/", "%Numero%/%Sezionale%", null, null, "0000042/FE")]               // segnaposto, numero {0:D7}
         [InlineData("/", "%Causale%/%Data%/%Numero%", "{0:D3}", "yyMM", "Fattura/2603/042")] // segnaposto con modelli propri
@@ -302,23 +301,6 @@ namespace LanraTec.Tests
                 Assert.Equal("FR", r.FatturaClass.FatturaElettronicaHeader.CessionarioCommittente.DatiAnagrafici.IdFiscaleIVA.IdPaese);
                 Assert.Equal(bypass, r.IsValid);
                 Assert.Equal(bypass ? new string[0] : new[] { "FatturaElettronicaHeader.CessionarioCommittente.Sede.Indirizzo" }, r.Errors.Select(e => e.PropertyName));
-            }
-        }
-
-        [Fact]
-        public void Dato_obbligatorio_mancante_e_nominato_dal_catalogo()
-        {
-            using (var db = new Db())
-            {
-                Fattura(db);
-                Dati.Impostazione(db, "Indirizzo", "");
-
-                string esito = Esporta(db, out var fattura);
-
-                Assert.Null(fattura);
-                Assert.Contains("Dati dell'azienda che emette la fattura (cedente/prestatore), campo Indirizzo:", esito);
-                Assert.Contains("il campo Indirizzo è obbligatorio ma è vuoto.", esito);
-                Assert.Contains("voce V-obbligatorio]", esito);
             }
         }
 

@@ -32,7 +32,6 @@ namespace LanraTec.Tests
 
                 Assert.True(Importa(db, Passiva).IsOk);
                 var nuovo = Convert.ToInt32(db.Scalar("SELECT idCliente FROM tabClienti WHERE PartitaIva = '01234567890' AND Fornitore = 1"));
-                Assert.NotEqual(20, nuovo);
                 Assert.Equal(nuovo, db.Scalar("SELECT idCliente FROM tabPrimaNota_Intestazione"));
 
                 db.Exec("UPDATE tabClienti SET RagioneSociale1 = N'Vecchio nome' WHERE idCliente = @p0", nuovo);

@@ -25,7 +25,7 @@ namespace LanraTec.Tests
         }
 
         /// <summary>The items of a returned Vb6Collection, enumerated as VBA's For Each does.</summary>
-        internal static System.Collections.Generic.List<T> Elementi<T>(object collezione) =>
+        private static System.Collections.Generic.List<T> Elementi<T>(object collezione) =>
             ((System.Collections.IEnumerable)collezione).Cast<T>().ToList();
 
         private static string InviaPagato(Db db, Portale portale, string password = Portale.Password)
@@ -63,7 +63,7 @@ namespace LanraTec.Tests
         }
 
         [Fact]
-        public void Invia_si_ferma_al_controllo_crediti_e_con_i_crediti_ottiene_un_IdSdi()
+        public void Invia_si_ferma_al_controllo_crediti_e_con_i_crediti_consegna_la_fattura_al_portale()
         {
             using (var db = new Db())
             using (var portale = new Portale())
@@ -71,10 +71,41 @@ namespace LanraTec.Tests
                 Dati.FatturaUno(db);
                 string esito = "";
                 Assert.Equal("", new ComInterface().InviaFatturaElettronica(1, db.ConnectionString, Portale.Utente, Portale.Password, "", ref esito));
-                Assert.Contains("Crediti fatturazione elettronica non disponibili per la partita IVA 12345678903", esito);
+                Assert.Equal("Verifica crediti disponibili", esito);
 
+                string idSdi = InviaPagato(db, portale).Split(' ')[0];
+
+                var fattura = new FatturaOrdinaria();
+                using (var r = XmlReader.Create(Path.Combine(portale.Cartella, "sent", idSdi + ".xml"))) fattura.ReadXml(r);
+                var documento = fattura.FatturaElettronicaBody[0].DatiGenerali.DatiGeneraliDocumento;
+                Assert.Equal("FE/42", documento.Numero);
+                Assert.Equal(354.00m, documento.ImportoTotaleDocumento);
+                Assert.Equal("09876543217", fattura.FatturaElettronicaHeader.CessionarioCommittente.DatiAnagrafici.IdFiscaleIVA.IdCodice);
+            }
+        }
+
+        [Fact]
+        public void Invia_con_credenziali_sbagliate_riporta_l_errore_del_portale()
+        {
+            using (var db = new Db())
+            using (var portale = new Portale())
+            {
+                Dati.FatturaUno(db);
                 Assert.StartsWith("Errore accesso portale 2CSolutions", InviaPagato(db, portale, "sbagliata"));
-                Assert.Matches(@"^\d+ ", InviaPagato(db, portale));
+            }
+        }
+
+        [Fact]
+        public void Invia_una_fattura_non_valida_la_annulla_senza_raggiungere_il_portale()
+        {
+            using (var db = new Db())
+            using (var portale = new Portale())
+            {
+                Dati.FatturaUno(db);
+                db.Exec("UPDATE dbo.tabClienti SET PartitaIva = '1234567890' WHERE idCliente = 7");
+
+                Assert.StartsWith("Invio annullato.", InviaPagato(db, portale));   // IdSdi "" + esito
+                Assert.Empty(Directory.GetFiles(Path.Combine(portale.Cartella, "sent"), "*.xml*"));
             }
         }
 
@@ -153,10 +184,25 @@ namespace LanraTec.Tests
 
                 Assert.True(File.Exists(Path.Combine(dir, "Xml", "Imported", "passiva.xml")));
                 Assert.True(File.Exists(Path.Combine(dir, "Html", "passiva.html")));
-                Assert.Equal("118/A", db.Scalar("SELECT NumeroDocumento FROM tabPrimaNota_Intestazione"));
+                Assert.Equal("118/A|1|FATTURA ACQUISTO", Assert.Single(db.Righe("SELECT NumeroDocumento, idCausaleContabile, Descrizione FROM tabPrimaNota_Intestazione")));
                 Assert.Equal("FERRAMENTA VERDI SRL", ((string)db.Scalar("SELECT RagioneSociale1 FROM tabClienti WHERE PartitaIva = '01234567890' AND Fornitore = 1")).ToUpper());
-                Assert.Equal(3, db.Scalar("SELECT COUNT(*) FROM tabPrimaNota_Conti"));
+                Assert.Equal(new[] { "1|A|183", "2|D|150", "3|D|33" }, db.Righe("SELECT idConto, DareAvere, Importo FROM tabPrimaNota_Conti ORDER BY Riga"));
                 Assert.Equal(183.00m, db.Scalar("SELECT ImportoPagamento FROM tabScadenzePagamenti"));
+            }
+        }
+
+        [Fact]
+        public void Importazione_automatica_accetta_la_cartella_Xml_senza_barra_finale()
+        {
+            using (var db = new Db())
+            {
+                string dir = CartellaFE();
+                File.Copy(StandIn.Data("passiva.xml"), Path.Combine(dir, "Xml", "passiva.xml"));
+
+                Assert.True(new ComInterface().ImportAutomaticoFatturePassive(db.ConnectionString, dir + "Xml", out string res, out _), res);
+
+                Assert.True(File.Exists(Path.Combine(dir, "Xml", "Imported", "passiva.xml")));
+                Assert.Equal("118/A", db.Scalar("SELECT NumeroDocumento FROM tabPrimaNota_Intestazione"));
             }
         }
 
@@ -167,26 +213,31 @@ namespace LanraTec.Tests
             {
                 string dir = CartellaFE();
                 File.Copy(StandIn.Data("passiva.xml"), Path.Combine(dir, "Xml", "a.xml"));
-                File.Copy(StandIn.Data("passiva.xml"), Path.Combine(dir, "Xml", "b.xml"));
+                File.WriteAllText(Path.Combine(dir, "Xml", "b.xml"), File.ReadAllText(StandIn.Data("passiva.xml")).Replace("<Numero>118/A<", "<Numero>119/A<"));
                 bool ok = false;
-                var lavoro = new Thread(() => ok = new ComInterface().ImportFatturePassive(db.ConnectionString, dir, out _, out _));
+                var lavoro = new Thread(() => ok = new ComInterface().ImportFatturePassive(db.ConnectionString, dir, out _, out _)) { IsBackground = true };
                 lavoro.Start();
 
-                Xdotool("Importazione fatture passive", "space", "Return");   // spunta il primo file, poi Importa
-                Xdotool("Importazione completata", "Return");                  // chiude il messaggio finale
+                Xdotool(lavoro, "Importazione fatture passive", "space", "Return");   // spunta il primo file, poi Importa
+                Xdotool(lavoro, "Importazione completata", "Return");                  // chiude il messaggio finale
                 Assert.True(lavoro.Join(TimeSpan.FromSeconds(60)));
 
                 Assert.True(ok);
                 Assert.True(File.Exists(Path.Combine(dir, "Xml", "Imported", "a.xml")));
                 Assert.True(File.Exists(Path.Combine(dir, "Xml", "b.xml")));
-                Assert.Equal(1, db.Scalar("SELECT COUNT(*) FROM tabPrimaNota_Intestazione"));
+                Assert.Equal("118/A", Assert.Single(db.Righe("SELECT NumeroDocumento FROM tabPrimaNota_Intestazione")));
             }
         }
 
-        /// <summary>Waits for the window with that title under Xvfb, then types the keys.</summary>
-        private static void Xdotool(string titolo, params string[] tasti)
+        /// <summary>Waits for the window with that title under Xvfb, then types the keys; fails when the job ends or 60 s pass first.</summary>
+        private static void Xdotool(Thread lavoro, string titolo, params string[] tasti)
         {
-            for (int i = 0; i < 120 && Esegui("xdotool", "search --name \"" + titolo + "\"") != 0; i++) Thread.Sleep(500);
+            for (int i = 0; Esegui("xdotool", "search --name \"" + titolo + "\"") != 0; i++)
+            {
+                Assert.True(lavoro.IsAlive, "il lavoro è finito senza la finestra \"" + titolo + "\"");
+                Assert.True(i < 120, "finestra \"" + titolo + "\" non trovata");
+                Thread.Sleep(500);
+            }
             foreach (string tasto in tasti)
             {
                 Thread.Sleep(700);

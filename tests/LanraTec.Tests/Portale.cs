@@ -18,8 +18,13 @@ namespace LanraTec.Tests
             ZalbeZo.Properties.Settings.Default["Portale2CSolutionUrl"] = "http://127.0.0.1:" + _server.Port + "/";
         }
 
-        public void Ricevi(string file) =>
-            File.Copy(StandIn.Data(file), Path.Combine(Cartella, "inbox", "IT01234567890_00001.xml"));
+        /// <summary>Puts the file in the inbox, dated now (the portal dates a received invoice by its last-write time).</summary>
+        public void Ricevi(string file)
+        {
+            string ricevuto = Path.Combine(Cartella, "inbox", "IT01234567890_00001.xml");
+            File.Copy(StandIn.Data(file), ricevuto);
+            File.SetLastWriteTime(ricevuto, DateTime.Now);
+        }
 
         public void Dispose() => _server.Dispose();
     }

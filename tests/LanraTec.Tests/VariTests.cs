@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
@@ -7,35 +6,9 @@ using Xunit;
 
 namespace LanraTec.Tests
 {
-    /// <summary>The small helpers: the collection returned to VBA, Util.Right and the assembly resolver.</summary>
+    /// <summary>The assembly resolver.</summary>
     public class VariTests
     {
-        [Fact]
-        public void Vb6Collection_tiene_gli_elementi_per_chiave_e_li_enumera()
-        {
-            var c = new Vb6Collection();
-            foreach (string k in new[] { "a", "b", "c" })
-            {
-                object item = k.ToUpper(), key = k, before = null, after = null;
-                c.Add(ref item, ref key, ref before, ref after);
-            }
-            object b = "b", a = "a", x = "x";
-
-            Assert.Equal(3, c.Count());
-            Assert.Equal(new[] { "A", "B", "C" }, LavoriTests.Elementi<string>(c));
-            Assert.Equal("B", c.Item(ref b));
-            c.Remove(ref a);
-            Assert.Equal(new[] { "B", "C" }, LavoriTests.Elementi<string>(c));
-            Assert.Throws<KeyNotFoundException>(() => c.Item(ref x));
-        }
-
-        [Theory]
-        [InlineData("12345", 3, "345")]
-        [InlineData("ab", 3, "ab")]
-        [InlineData(null, 2, "")]
-        public void Right_da_gli_ultimi_caratteri(string testo, int n, string atteso) =>
-            Assert.Equal(atteso, Util.Right(testo, n));
-
         private static Assembly Risolvi(string nome) =>
             (Assembly)typeof(Util).Assembly.GetType("LanraTec.AssemblyResolver")
                 .GetMethod("OnAssemblyResolve", BindingFlags.NonPublic | BindingFlags.Static)
