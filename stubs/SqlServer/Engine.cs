@@ -277,26 +277,17 @@ CREATE VIEW IF NOT EXISTS ""INFORMATION_SCHEMA.COLUMNS"" AS SELECT 'DUE' AS TABL
             return parts;
         }
 
-        static int CloseParen(List<Tok> t, int open)
-        {
-            int depth = 0;
-            for (int i = open; i < t.Count; i++)
-                if (t[i].IsOp("(")) depth++;
-                else if (t[i].IsOp(")") && --depth == 0) return i;
-            throw new SqlError(102, "Incorrect syntax: missing ')'.");
-        }
-
         /// <summary>A column definition: declared SQL Server type kept (SQLite reports it back), text columns COLLATE NOCASE.</summary>
         static string ColumnDef(List<Tok> d, out SqlType type)
         {
             int i = 1, end = 2;
-            if (d.Count > 2 && d[2].IsOp("(")) end = CloseParen(d, 2) + 1;
+            if (d.Count > 2 && d[2].IsOp("(")) end = Translator.Close(d, 2) + 1;
             string typeText = Translator.TypeText(d.GetRange(i, Math.Min(end, d.Count) - i));
             type = SqlType.Parse(typeText);
             var rest = new List<Tok>();
             for (int k = end; k < d.Count; k++)
             {
-                if (d[k].Is("IDENTITY")) { if (k + 1 < d.Count && d[k + 1].IsOp("(")) k = CloseParen(d, k + 1); continue; }
+                if (d[k].Is("IDENTITY")) { if (k + 1 < d.Count && d[k + 1].IsOp("(")) k = Translator.Close(d, k + 1); continue; }
                 if (d[k].Is("COLLATE")) { k++; continue; }
                 if (d[k].Is("CLUSTERED") || d[k].Is("NONCLUSTERED") || d[k].Is("ROWGUIDCOL") || d[k].Is("SPARSE")) continue;
                 rest.Add(d[k]);
@@ -310,7 +301,7 @@ CREATE VIEW IF NOT EXISTS ""INFORMATION_SCHEMA.COLUMNS"" AS SELECT 'DUE' AS TABL
             int open = t.FindIndex(k => k.IsOp("("));
             var nameToks = new Translator(true).Rewrite(t.GetRange(2, open - 2));
             string table = nameToks.Last().S, q = new Tok(TK.Ident, table).ToString();
-            int close = CloseParen(t, open);
+            int close = Translator.Close(t, open);
             var defs = new List<string>();
             var dates = new List<string>();
             foreach (var d in SplitCommas(t, open + 1, close))

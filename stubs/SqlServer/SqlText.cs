@@ -370,7 +370,8 @@ namespace SqlServerStandIn
             return i;
         }
 
-        static int Close(List<Tok> t, int open)
+        /// <summary>Index of the ')' that closes the '(' at <paramref name="open"/>.</summary>
+        internal static int Close(List<Tok> t, int open)
         {
             int depth = 0;
             for (int i = open; i < t.Count; i++)
