@@ -1,5 +1,5 @@
 <?xml version="1.0" encoding="utf-8"?>
-<!-- Fattura elettronica FatturaPA 1.2 come pagina HTML. Il programma legge questo file riga per riga e unisce le righe SENZA separatore: ogni tag sta su una riga sola e nessun testo va a capo. -->
+<!-- Fattura elettronica FatturaPA 1.2 come pagina HTML. Il programma legge questo file riga per riga e unisce le righe con uno spazio. -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
 <xsl:output method="html" encoding="utf-8" indent="no" doctype-system="about:legacy-compat"/>
 <xsl:decimal-format name="it" decimal-separator="," grouping-separator="."/>

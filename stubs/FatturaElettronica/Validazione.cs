@@ -153,7 +153,7 @@ namespace FatturaElettronica
     {
         public DatiAnagraficiValidator(bool idFiscaleObbligatorio)
         {
-            RuleFor(d => d.IdFiscaleIVA).SetValidator(new IdFiscaleIVAValidator())
+            RuleFor(d => d.IdFiscaleIVA).Obbligatorio().SetValidator(new IdFiscaleIVAValidator())
                 .When(d => idFiscaleObbligatorio || XmlFE.HaContenuto(d.IdFiscaleIVA));
             RuleFor(d => d.CodiceFiscale).Obbligatorio()
                 .When(d => !idFiscaleObbligatorio && !XmlFE.HaContenuto(d.IdFiscaleIVA))

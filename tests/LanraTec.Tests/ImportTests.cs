@@ -84,6 +84,12 @@ namespace LanraTec.Tests
 
                 Assert.Equal("1|Autofattura fornitore", Assert.Single(db.Righe("SELECT idCausaleContabile, Descrizione FROM tabPrimaNota_Intestazione")));
                 Assert.Equal(3, db.Scalar("SELECT COUNT(*) FROM tabPrimaNota_Conti"));
+
+                // A causale other than 1 and 2 posts to its own accounts.
+                db.Exec("INSERT INTO dbo.tabCausaliContabili (ID, Descrizione, CodiceTipoDocumentoFE) VALUES (3, N'Splafonamento', 'TD21')");
+                db.Exec("INSERT INTO dbo.tabCausaliContabili_Conti (ID, IdCausaleContabile, idConto, IdImputazione, TipoMovimento) VALUES (7, 3, 1, 1, 1), (8, 3, 2, 1, 0)");
+                Assert.True(Importa(db, Variante("TD21", "119/A")).IsOk);
+                Assert.Equal(new[] { "1|A|183", "2|D|183" }, db.Righe("SELECT idConto, DareAvere, Importo FROM tabPrimaNota_Conti c JOIN tabPrimaNota_Intestazione i ON i.ID = c.idPrimaNota WHERE i.idCausaleContabile = 3 ORDER BY Riga"));
             }
         }
 
@@ -129,6 +135,11 @@ namespace LanraTec.Tests
 
                 Assert.Equal("1|6|True|" + new DateTime(2026, 2, 10), Assert.Single(db.Righe("SELECT IdPagamento, idTipologiaPagamento, isFornitore, DataPagamento FROM tabScadenzePagamenti")));
                 Assert.Equal(183m, db.Scalar("SELECT ImportoPagamento FROM tabScadenzePagamenti"));
+
+                // Without the optional ImportoTotaleDocumento the total is taxable amounts plus VAT.
+                Assert.True(Importa(db, Regex.Replace(Variante("TD01", "119/A"), "<DatiPagamento>.*</DatiPagamento>|<ImportoTotaleDocumento>.*</ImportoTotaleDocumento>", "", RegexOptions.Singleline)).IsOk);
+                Assert.Equal(183.0, db.Scalar("SELECT TotaleImporto FROM tabPrimaNota_Intestazione WHERE NumeroDocumento = '119/A'"));
+                Assert.Equal(183m, db.Scalar("SELECT ImportoPagamento FROM tabScadenzePagamenti s JOIN tabPrimaNota_Intestazione i ON s.IdPrimaNota = i.ID WHERE NumeroDocumento = '119/A'"));
             }
         }
     }

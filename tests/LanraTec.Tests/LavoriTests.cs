@@ -59,6 +59,23 @@ namespace LanraTec.Tests
                 var pagamento = body.DatiPagamento.Single().DettaglioPagamento.Single();
                 Assert.Equal("MP05", pagamento.ModalitaPagamento);
                 Assert.Equal(354.00m, pagamento.ImportoPagamento);
+
+                // A Bollettario missing from tabBollettari and a foreign customer without a province.
+                db.Exec("INSERT INTO dbo.tabClienti (idCliente, RagioneSociale1, PartitaIva, Indirizzo, CAP, Paese, Provincia, Stato, PersonaFisica, Cliente) VALUES (8, N'Dupont SA', 'FR12345678901', N'Rue Royale 3', '75008', N'Paris', NULL, N'Francia', 0, 1)");
+                Dati.Testata(db, 2, 122.00, cliente: 8, numero: "43");
+                db.Exec("UPDATE dbo.tabTestateFatture SET Bollettario = 'ZZ' WHERE IdTestata = 2");
+                Dati.Riga(db, 2, 1, 1, 100, "22");
+                Dati.Scadenza(db, 2, 1, 122.00m, 2);
+                Assert.Equal("OK", new ComInterface().EsportaXMLFatturaElettronica(2, db.ConnectionString, path));
+
+                // Framework 4.6 (Release 393295) is below the 4.6.1 the export needs; the key is opened by
+                // the path Util uses, since Mono keeps one copy of a key's values per path.
+                using (var chiave = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\", true))
+                {
+                    chiave.SetValue("Release", 393295);
+                    try { Assert.StartsWith("Microsoft FrameWork 4.6.1 sembra non essere installato", new ComInterface().EsportaXMLFatturaElettronica(1, db.ConnectionString, path)); }
+                    finally { chiave.SetValue("Release", 528040); }
+                }
             }
         }
 
@@ -266,6 +283,12 @@ namespace LanraTec.Tests
             Assert.Contains("Lanra Srl", testo);
             Assert.Contains("Viti autofilettanti", testo);
             Assert.Contains("183,00", testo);
+
+            // A stylesheet with a tag split across lines.
+            string xsl = Path.Combine(StandIn.TempDir(), "a-capo.xsl");
+            File.WriteAllText(xsl, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FatturaPA.xsl")).Replace("<xsl:stylesheet version=\"1.0\" ", "<xsl:stylesheet version=\"1.0\"\n"));
+            new ComInterface().CreaHtmlFatturaPassiva(xsl, StandIn.Data("passiva.xml"), html + "2");
+            Assert.Contains("Viti autofilettanti", File.ReadAllText(html + "2"));
         }
 
         [Fact]

@@ -47,10 +47,9 @@ namespace DueImportXMLPrimaNota
             using (var c = new DataClassesDueDataContext(_connectionString))
             {
                 _tabAliquoteIva = c.tabAliquoteIvas.ToList();
-                // Only the account rows for causali 1 and 2 are cached. A causale id found through
-                // GetCausaleContabile that is neither 1 nor 2 matches no cached rows, so no
-                // postings are written for it.
-                _tabCausaliContabili_conti = c.tabCausaliContabili_Contis.Where(ci => ci.IdCausaleContabile == 1 || ci.IdCausaleContabile == 2).ToList();
+                // The account rows of every causale are cached, including those that
+                // GetCausaleContabile finds besides 1 and 2.
+                _tabCausaliContabili_conti = c.tabCausaliContabili_Contis.ToList();
                 _tabConti = c.tabContis.ToList();
                 _tabTipologiaPagamenti = c.tabTipologiaPagamentis.ToList();
                 try
@@ -327,8 +326,8 @@ namespace DueImportXMLPrimaNota
                 testata.ID = c.GetNewIdLazy("tabPrimaNota_Intestazione");
                 testata.DataMovimento = DateTime.Today;
                 // Dare, Avere and the total are all set to the document total, so the squadratura
-                // is always zero.
-                testata.TotaleImporto = (double?) fae.DatiGenerali.DatiGeneraliDocumento.ImportoTotaleDocumento;
+                // is always zero. Without the optional total, taxable amounts plus VAT are used.
+                testata.TotaleImporto = (double?) (fae.DatiGenerali.DatiGeneraliDocumento.ImportoTotaleDocumento ?? fae.DatiBeniServizi.DatiRiepilogo.Sum(ci => ci.ImponibileImporto + ci.Imposta));
                 testata.TotaleAvere = testata.TotaleImporto;
                 testata.TotaleDare = testata.TotaleImporto;
                 testata.Squadratura = 0;

@@ -140,6 +140,8 @@ namespace LanraTec
                         sCompletePathAndHtmlFileName = sPath + "\\..\\Html\\" + sFilename + ".html";
 
                         CreaHtmlFatturaPassiva(DortxslFile, dto.CompletePathAndFileName, sCompletePathAndHtmlFileName);
+                        if (File.Exists(Path.Combine(pathDest, Path.GetFileName(dto.CompletePathAndFileName))))
+                            File.Delete(Path.Combine(pathDest, Path.GetFileName(dto.CompletePathAndFileName)));
                         System.IO.File.Move(dto.CompletePathAndFileName,Path.Combine(pathDest, Path.GetFileName(dto.CompletePathAndFileName)));
                     } else
                     {
@@ -153,7 +155,7 @@ namespace LanraTec
     
                 if (!autoImport)
                 {
-                    switch (invoices.Count)
+                    switch (importedFilesList.Count(d => d.IsOk))
                     {
                         case 0:
                             MessageBox.Show(@"Nessuna fattura importata.", @"Importazione non effettuata", MessageBoxButtons.OK,
@@ -166,7 +168,7 @@ namespace LanraTec
                             break;
                         default:
                             MessageBox.Show(string.Format("Sono state importate correttamente {0} fatture. Le fatture sono " +
-                                     "state spostate in {1}.", invoices.Count, pathDest),
+                                     "state spostate in {1}.", importedFilesList.Count(d => d.IsOk), pathDest),
                                      @"Importazione completata", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             break;
                     }
@@ -213,6 +215,11 @@ namespace LanraTec
             string envelopeIva = "";
             string envelopeTotDocumento = "";
             FatturaResult res = g.FatturaElettronica(idFattura, ref FileName, ref forzaVecchioEsportatoreXml, ref envelopeIva, ref envelopeTotDocumento);
+            if (!res.IsValid)
+            {
+                returnedEsito = "Errore produzione fattura " + string.Join<FluentValidation.Results.ValidationFailure>("; ", res.Errors);
+                return "";
+            }
 
             try
             {
@@ -338,7 +345,7 @@ namespace LanraTec
                 System.IO.StreamReader sr = new System.IO.StreamReader(xsltPathAndFileName);
                 string s;
                 while ((s = sr.ReadLine()) != null)
-                    xslt = xslt + s;
+                    xslt = xslt + s + " ";
                 sr.Close();
 
                 s = "";

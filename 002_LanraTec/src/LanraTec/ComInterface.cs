@@ -250,6 +250,10 @@ namespace LanraTec
                         //Crea HTML
                         CreaHtmlFatturaPassiva(pathXslh, dati.CompletePathAndFileName, htmlCompletePathAndFileName);
                         //Move
+                        if (File.Exists(Path.Combine(importFile, Path.GetFileName(dati.CompletePathAndFileName))))
+                        {
+                            File.Delete(Path.Combine(importFile, Path.GetFileName(dati.CompletePathAndFileName)));
+                        }
                         File.Move(dati.CompletePathAndFileName, Path.Combine(importFile, Path.GetFileName(dati.CompletePathAndFileName)));
                     }
                     else
@@ -532,7 +536,7 @@ namespace LanraTec
                 objReader = new System.IO.StreamReader(xsltPathAndFileName);
                 while ((tempString = objReader.ReadLine()) != null)
                 {
-                    xslt += tempString;
+                    xslt += tempString + " ";
                 }
                 objReader.Close();
                 tempString = "";

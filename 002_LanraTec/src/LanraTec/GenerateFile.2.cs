@@ -103,7 +103,7 @@ namespace LanraTec
                     }             
 
                     tabBollettari dbBollettario = context.tabBollettaris.FirstOrDefault(ci => ci.Bollettario == dbTestataFattura.Bollettario);
-                    bollettariFE dbBollettarioExtraDati = context.bollettariFEs.FirstOrDefault(ci => ci.ID == dbBollettario.ID);
+                    bollettariFE dbBollettarioExtraDati = dbBollettario == null ? null : context.bollettariFEs.FirstOrDefault(ci => ci.ID == dbBollettario.ID);
                     sPathBollettario = GetPathExportFattureXMLDelBollettario(dbTestataFattura.Bollettario);
                     isExportOnBollettarioSubFolder = GetImpostazioni("FE_CreaSottoCartellePerBollettario") == "1";
 
@@ -122,7 +122,7 @@ namespace LanraTec
                     }
                     else
                     {
-                        throw new FluentValidation.TestHelper.ValidationTestException(String.Format("Tipo documento PA non impostato per causale con id {0}. Verificare la sezione causali.", dbCausale.IdCausale));
+                        throw new FluentValidation.TestHelper.ValidationTestException(String.Format("Tipo documento PA non impostato per causale con id {0}. Verificare la sezione causali.", dbTestataFattura.IdCausale));
                     }
 
                     fatturaElettronicaBody_DatiGenerali_DatiGeneraliDocumento.Divisa = "EUR";
@@ -788,7 +788,7 @@ namespace LanraTec
                 FE_Cedente.Sede.CAP = CleanText(string.IsNullOrEmpty(dbCedenteForzato.CAP) ? "" : dbCedenteForzato.CAP);
 
                 if (!string.IsNullOrEmpty(dbCedenteForzato.CodiceFiscale) && string.IsNullOrEmpty(idCodice.IdCodice)){
-                    idCodice = null;
+                    FE_Cedente.DatiAnagrafici.IdFiscaleIVA = null;
                 }
             }
             else
@@ -804,8 +804,7 @@ namespace LanraTec
             }
             FE_Cedente.Sede.Indirizzo = CleanText(dbCedenteForzato.Indirizzo, 60);
             FE_Cedente.Sede.Comune = CleanText(dbCedenteForzato.Paese, 60);
-            // A null province makes ToUpper throw.
-            FE_Cedente.Sede.Provincia = CleanText(dbCedenteForzato.Provincia.ToUpper());
+            FE_Cedente.Sede.Provincia = CleanText(dbCedenteForzato.Provincia?.ToUpper());
 
             string RiferimentoAmministrazione = GetDatoUlterioreCliente(dbCedenteForzato.IdCLiente, "RiferimentoAmministrazione");
             if (!string.IsNullOrEmpty(RiferimentoAmministrazione))
@@ -897,7 +896,7 @@ namespace LanraTec
             }
             FE_CessComm.Sede.Indirizzo = CleanText(dbCliente.Indirizzo, 60);
             FE_CessComm.Sede.Comune = CleanText(dbCliente.Paese, 60);
-            FE_CessComm.Sede.Provincia = CleanText(dbCliente.Provincia.ToUpper());
+            FE_CessComm.Sede.Provincia = CleanText(dbCliente.Provincia?.ToUpper());
 
             string RiferimentoAmministrazione = GetDatoUlterioreCliente(dbCliente.IdCLiente, "RiferimentoAmministrazione");
             if (!string.IsNullOrEmpty(RiferimentoAmministrazione))

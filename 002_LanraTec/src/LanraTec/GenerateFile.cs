@@ -99,7 +99,7 @@ namespace LanraTec
                         emailCliente = emailCliente.Replace("\r\n", "").Replace("\r", "").Replace("\n", "");
 
                     tabBollettari dbBollettario = context.tabBollettaris.FirstOrDefault(ci => ci.Bollettario == dbTestataFattura.Bollettario);
-                    bollettariFE dbBollettarioExtraDati = context.bollettariFEs.FirstOrDefault(ci => ci.ID == dbBollettario.ID);
+                    bollettariFE dbBollettarioExtraDati = dbBollettario == null ? null : context.bollettariFEs.FirstOrDefault(ci => ci.ID == dbBollettario.ID);
 
                     sPathBollettario = GetPathExportFattureXMLDelBollettario(dbTestataFattura.Bollettario);
                     isExportOnBollettarioSubFolder = GetImpostazioni("FE_CreaSottoCartellePerBollettario") == "1";
@@ -859,7 +859,7 @@ namespace LanraTec
 
                 if (!string.IsNullOrEmpty(codiceFiscaleCedente) && string.IsNullOrEmpty(FE_DatiAnagraficiCedente.IdCodice))
                 {
-                    FE_DatiAnagraficiCedente = null;
+                    FE_Cedente.DatiAnagrafici.IdFiscaleIVA = null;
                 }
             }
             else
@@ -880,8 +880,7 @@ namespace LanraTec
             // Dati generali of cedente forzato
             FE_Cedente.Sede.Indirizzo = CleanText(dbCedenteForzato.Indirizzo, 60);
             FE_Cedente.Sede.Comune = CleanText(dbCedenteForzato.Paese, 60);
-            // Provincia must not be null, since ToUpper is called on it directly.
-            FE_Cedente.Sede.Provincia = CleanText(dbCedenteForzato.Provincia.ToUpper());
+            FE_Cedente.Sede.Provincia = CleanText(dbCedenteForzato.Provincia?.ToUpper());
 
             string strRifAmministrazioneCedente = GetDatoUlterioreCliente(dbCedenteForzato.IdCLiente, "RiferimentoAmministrazione");
             if (!string.IsNullOrEmpty(strRifAmministrazioneCedente))
@@ -986,7 +985,7 @@ namespace LanraTec
             // Dati generali
             FE_CessComm.Sede.Indirizzo = CleanText(dbCliente.Indirizzo, 60);
             FE_CessComm.Sede.Comune = CleanText(dbCliente.Paese, 60);
-            FE_CessComm.Sede.Provincia = CleanText(dbCliente.Provincia.ToUpper());
+            FE_CessComm.Sede.Provincia = CleanText(dbCliente.Provincia?.ToUpper());
 
             string strRifAmministrazione = GetDatoUlterioreCliente(dbCliente.IdCLiente, "RiferimentoAmministrazione");
             if (!string.IsNullOrEmpty(strRifAmministrazione))

@@ -298,7 +298,7 @@ namespace LanraTec
             if (ctx.ValoreTestuale != null) sb.Append(" = ").Append(ctx.ValoreVisibile);
             if (sb.Length > 0) sb.Append(": ");
             sb.Append(e.ErrorMessage);
-            if (ctx.HaSpazi) sb.Append(" (").Append(SpazioVisibile).Append(" = spazio)");
+            if (ctx.HaSpazi || (dove ?? "").IndexOf(SpazioVisibile) >= 0) sb.Append(" (").Append(SpazioVisibile).Append(" = spazio)");
             if (!string.IsNullOrEmpty(e.ErrorCode)) sb.Append(" [").Append(Codice(e)).Append("]");
 
             return sb.ToString();

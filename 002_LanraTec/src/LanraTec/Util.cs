@@ -111,9 +111,9 @@ namespace LanraTec
             if (releaseKey >= 394254)
                 return true;
             if (releaseKey >= 393295)
-                return true;
+                return false;
             if (releaseKey >= 393273)
-                return true;
+                return false;
             if (releaseKey >= 379893)
                 return false;
             return (releaseKey >= 378675) ? false : false;

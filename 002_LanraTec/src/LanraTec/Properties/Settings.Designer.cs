@@ -27,8 +27,8 @@ namespace LanraTec.Properties {
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.ConnectionString)]
-        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=dbserver.example\\instance1;Initial Catalog=DD_D19_FERRAMENTA;Persist Security In" +
-            "fo=True;User ID=sa;Password=<password>")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=dbserver.example\\instance1;Initial Catalog=DD_D19_FERRAMENTA;Integrated Security" +
+            "=True")]
         public string DD_DORVEROConnectionString {
             get {
                 return ((string)(this["DD_DORVEROConnectionString"]));
@@ -49,8 +49,8 @@ namespace LanraTec.Properties {
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.ConnectionString)]
-        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=dbserver.example\\instance1;Initial Catalog=DD_D19_FERRAMENTA;Persist Security In" +
-            "fo=True;User ID=sa;Password=<password>")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=dbserver.example\\instance1;Initial Catalog=DD_D19_FERRAMENTA;Integrated Security" +
+            "=True")]
         public string DD_DORVEROConnectionString2 {
             get {
                 return ((string)(this["DD_DORVEROConnectionString2"]));
