@@ -140,9 +140,10 @@ namespace LanraTec
                         sCompletePathAndHtmlFileName = sPath + "\\..\\Html\\" + sFilename + ".html";
 
                         CreaHtmlFatturaPassiva(DortxslFile, dto.CompletePathAndFileName, sCompletePathAndHtmlFileName);
-                        if (File.Exists(Path.Combine(pathDest, Path.GetFileName(dto.CompletePathAndFileName))))
-                            File.Delete(Path.Combine(pathDest, Path.GetFileName(dto.CompletePathAndFileName)));
-                        System.IO.File.Move(dto.CompletePathAndFileName,Path.Combine(pathDest, Path.GetFileName(dto.CompletePathAndFileName)));
+                        string sImportedFile = Path.Combine(pathDest, Path.GetFileName(dto.CompletePathAndFileName));
+                        if (File.Exists(sImportedFile))
+                            File.Delete(sImportedFile);
+                        System.IO.File.Move(dto.CompletePathAndFileName,sImportedFile);
                     } else
                     {
                         if (!autoImport)

@@ -250,11 +250,12 @@ namespace LanraTec
                         //Crea HTML
                         CreaHtmlFatturaPassiva(pathXslh, dati.CompletePathAndFileName, htmlCompletePathAndFileName);
                         //Move
-                        if (File.Exists(Path.Combine(importFile, Path.GetFileName(dati.CompletePathAndFileName))))
+                        string importato = Path.Combine(importFile, Path.GetFileName(dati.CompletePathAndFileName));
+                        if (File.Exists(importato))
                         {
-                            File.Delete(Path.Combine(importFile, Path.GetFileName(dati.CompletePathAndFileName)));
+                            File.Delete(importato);
                         }
-                        File.Move(dati.CompletePathAndFileName, Path.Combine(importFile, Path.GetFileName(dati.CompletePathAndFileName)));
+                        File.Move(dati.CompletePathAndFileName, importato);
                     }
                     else
                     {
