@@ -17,7 +17,7 @@ mkdir -p "$WORK/portal/inbox"
 
 PIDS=()
 trap 'kill "${PIDS[@]}" 2>/dev/null || true' EXIT
-mono "$ROOT/stubs/SqlServer/bin/Debug/net48/SqlServer.exe" $SQL_PORT "$WORK/due.db" "$ROOT/002_LanraTec/data/schema.sql" $DATI > "$WORK/sqlserver.log" 2>&1 &
+mono "$ROOT/stubs/SqlServer/bin/Debug/net48/SqlServer.exe" $SQL_PORT "$WORK/due.db" "$ROOT/LanraTec/data/schema.sql" $DATI > "$WORK/sqlserver.log" 2>&1 &
 PIDS+=($!)
 mono "$ROOT/stubs/Portal2C/bin/Debug/net48/Portal2C.exe" $PORTAL_PORT "${PORTAL_USER:-demo}" "${PORTAL_PASSWORD:-demo}" "$WORK/portal" > "$WORK/portal.log" 2>&1 &
 PIDS+=($!)

@@ -17,7 +17,7 @@ cat > "$HKLM/values.xml" <<XML
 XML
 cat > "$HKCU/values.xml" <<XML
 <values>
-<value name="FatturaElettronica_PathXslFattureAcquisto" type="string">$ROOT/002_LanraTec/data/FatturaPA.xsl</value>
+<value name="FatturaElettronica_PathXslFattureAcquisto" type="string">$ROOT/LanraTec/data/FatturaPA.xsl</value>
 </values>
 XML
-echo "registro Mono impostato (framework 4.8, foglio di stile $ROOT/002_LanraTec/data/FatturaPA.xsl)"
+echo "registro Mono impostato (framework 4.8, foglio di stile $ROOT/LanraTec/data/FatturaPA.xsl)"

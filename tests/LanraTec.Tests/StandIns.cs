@@ -78,7 +78,7 @@ namespace LanraTec.Tests
         {
             string dir = StandIn.TempDir();
             _server = new StandIn("SqlServer", Path.Combine(dir, "due.db"),
-                Path.Combine(StandIn.Root, "002_LanraTec", "data", "schema.sql"),
+                Path.Combine(StandIn.Root, "LanraTec", "data", "schema.sql"),
                 StandIn.Data("base.sql"));
             ConnectionString = "Data Source=127.0.0.1," + _server.Port + ";Initial Catalog=DUE;User ID=sa;Password=x;Encrypt=False;Connect Timeout=20";
         }
