@@ -737,7 +737,7 @@ namespace LanraTec
                     }
 
                     // Validazione SDI: per i clienti esteri può essere saltata tramite impostazione.
-                    string natuzItCliente = fattura?
+                    string nazioneCliente = fattura?
                         .FatturaElettronicaHeader?
                         .CessionarioCommittente?
                         .DatiAnagrafici?
@@ -745,13 +745,13 @@ namespace LanraTec
                         .IdPaese;
 
                     // A missing VAT country counts as IT, so it is always validated.
-                    natuzItCliente = natuzItCliente ?? "IT";
+                    nazioneCliente = nazioneCliente ?? "IT";
 
                     bool bypassValidazioneClientiEsteri = GetImpostazioni("FE_BypassValidazioneClientiEsteri") == "1";
 
                     // Validation is skipped only for foreign customers and only when the bypass
                     // setting is "1". Such invoices are then reported valid with no errors.
-                    if (natuzItCliente == "IT" || !bypassValidazioneClientiEsteri)
+                    if (nazioneCliente == "IT" || !bypassValidazioneClientiEsteri)
                     {
                         ValidationResult Validazione = fattura.Validate();
                         Console.WriteLine(Validazione.IsValid);
@@ -766,7 +766,7 @@ namespace LanraTec
                     }
                     else
                     {
-                        Console.WriteLine("Bypass validazione SDI attivo per cliente estero (nazione: " + natuzItCliente + ").");
+                        Console.WriteLine("Bypass validazione SDI attivo per cliente estero (nazione: " + nazioneCliente + ").");
                         result.Errors = new List<ValidationFailure>();
                         result.IsValid = true;
                     }
