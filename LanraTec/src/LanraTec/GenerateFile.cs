@@ -131,7 +131,7 @@ namespace LanraTec
                     string numeroDocumento = "";
                     string causale_chiaro = "";
                     string strBollettario = "";
-                    int iLength = 0;
+                    int numeroFattura = 0;
                     string sData = "";
 
                     // The numbering settings are read directly, not through GetImpostazioni, to
@@ -170,7 +170,7 @@ namespace LanraTec
                     // A non-numeric NumeroDocumento makes Convert.ToInt32 throw. A null one leaves
                     // the number at 0.
                     if (dbTestataFattura.NumeroDocumento != null)
-                        iLength = Convert.ToInt32(dbTestataFattura.NumeroDocumento);
+                        numeroFattura = Convert.ToInt32(dbTestataFattura.NumeroDocumento);
 
 
                     if (dbTestataFattura.DataDocumento != null)
@@ -180,20 +180,20 @@ namespace LanraTec
                     // Default number is Bollettario, separator, number. Example: "A", "/" and 42
                     // give "A/42". A null separator joins with nothing ("A42"), and an empty
                     // Bollettario gives "/42".
-                    numeroDocumento = String.Join(CarSepNumDoc, new List<string> { strBollettario, iLength.ToString() });
+                    numeroDocumento = String.Join(CarSepNumDoc, new List<string> { strBollettario, numeroFattura.ToString() });
 
                     if (!string.IsNullOrEmpty(FormatoNumDoc))
                     {
                         // The format is a String.Format pattern when it has no %Numero%. {0} is
                         // the Bollettario and {1} the number, so "{1}/{0}" gives "42/A".
                         if (FormatoNumDoc == FormatoNumDoc.Replace("%Numero%", ""))
-                            numeroDocumento = String.Format(FormatoNumDoc, strBollettario, iLength.ToString());
+                            numeroDocumento = String.Format(FormatoNumDoc, strBollettario, numeroFattura.ToString());
                         else
                         {
                             // Placeholder form. Example: "%Sezionale%-%Numero%" with the default
                             // "{0:D7}" gives "A-0000042". %Data% uses the date pattern and becomes
                             // empty without a document date.
-                            numeroDocumento = FormatoNumDoc.Replace("%Numero%", String.Format(FormatoNumDoc_NumeroPattern, iLength));
+                            numeroDocumento = FormatoNumDoc.Replace("%Numero%", String.Format(FormatoNumDoc_NumeroPattern, numeroFattura));
                             numeroDocumento = numeroDocumento.Replace("%Data%", sData);
                             numeroDocumento = numeroDocumento.Replace("%Sezionale%", strBollettario);
                             numeroDocumento = numeroDocumento.Replace("%Causale%", causale_chiaro);
@@ -661,7 +661,7 @@ namespace LanraTec
                     else if (differenzaArrotondamento == 0.02M)
                     {
                         if (!bArrotondaTag)
-                            throw new ValidationTestException(string.Format("Differenza di calcolo tra totale e imponibile + iva pari a {0} cent: procedura bloccata. Documento nr {1}. Contattare il supporto tecnico. ", differenzaArrotondamento, iLength));
+                            throw new ValidationTestException(string.Format("Differenza di calcolo tra totale e imponibile + iva pari a {0} cent: procedura bloccata. Documento nr {1}. Contattare il supporto tecnico. ", differenzaArrotondamento, numeroFattura));
 
                         if (importoNetto > 0)
                         {
@@ -676,7 +676,7 @@ namespace LanraTec
                     }
                     else if (differenzaArrotondamento != 0)
                     {
-                        throw new ValidationTestException(string.Format("Differenza di calcolo tra totale e imponibile + iva pari a {0} cent: procedura bloccata. Documento nr {1}. Contattare il supporto tecnico. ", differenzaArrotondamento, iLength));
+                        throw new ValidationTestException(string.Format("Differenza di calcolo tra totale e imponibile + iva pari a {0} cent: procedura bloccata. Documento nr {1}. Contattare il supporto tecnico. ", differenzaArrotondamento, numeroFattura));
                     }
 
                     // Summaries are attached only now, so the XML carries any Imposta adjusted
