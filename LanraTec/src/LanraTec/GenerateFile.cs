@@ -1490,7 +1490,7 @@ namespace LanraTec
             tabDettaglioFatture riga, bool bAggiungiPrezzoUnitarioIvatoInAltriDatiGestionali, bool bForzaScontoInScontoMaggiorazione)
         {
             int iQtaDefaultIncaseOfError = 1;
-            int iMultiplierQtaDefaultIncaseOfError = -1;
+            int iMoltiplicatoreSegno = -1;
 
             int lineaCorrente = numeroLinea;
 
@@ -1718,25 +1718,25 @@ namespace LanraTec
             }
 
             // The row's VAT code must exist in tabAliquoteIvas, otherwise generation stops.
-            var dbIncaseOfError = ctx.tabAliquoteIvas.FirstOrDefault(ci => ci.Codice == riga.CodiceIva);
-            if (dbIncaseOfError == null)
+            var dbIva = ctx.tabAliquoteIvas.FirstOrDefault(ci => ci.Codice == riga.CodiceIva);
+            if (dbIva == null)
                 throw new Exception("Codice iva non presente nel database: " + riga.CodiceIva);
 
-            if (!string.IsNullOrEmpty(dbIncaseOfError.Natura))
+            if (!string.IsNullOrEmpty(dbIva.Natura))
             {
-                dettaglioLinee.Natura = dbIncaseOfError.Natura;
+                dettaglioLinee.Natura = dbIva.Natura;
             }
 
             // Only IdTipoAliquota 5 gives esigibilità S. Every other type is sent as I. The same
             // rule is applied to expenses and correction lines.
-            string esigIva = dbIncaseOfError.IdTipoAliquota == 5 ? "S" : "I";
+            string esigIva = dbIva.IdTipoAliquota == 5 ? "S" : "I";
 
             // Zero has already become 1, so only negative quantities reach this block. The
             // quantity is made positive and both prices negative. Example: quantity -2 at 5.00
             // becomes 2 at -5.00 with a total of -10.00.
             if (dettaglioLinee.Quantita <= 0)
             {
-                dettaglioLinee.Quantita = dettaglioLinee.Quantita * iMultiplierQtaDefaultIncaseOfError;
+                dettaglioLinee.Quantita = dettaglioLinee.Quantita * iMoltiplicatoreSegno;
                 dettaglioLinee.PrezzoUnitario = Math.Abs((decimal)dettaglioLinee.PrezzoUnitario) * -1;
                 dettaglioLinee.PrezzoTotale = Math.Abs((decimal)dettaglioLinee.PrezzoTotale) * -1;
                 foreach (var sconto in dettaglioLinee.ScontoMaggiorazione)
@@ -1772,7 +1772,7 @@ namespace LanraTec
                 riepilogo,
                 ListaDDT.IndexOf(riga.DocumentoRiferimento),
                 esigIva,
-                dbIncaseOfError.Descrizione);
+                dbIva.Descrizione);
 
             // With extended precision, MyTotals receives the same taxable amount that AddLinea put
             // into the summary: PrezzoTotale with discounts, unit × quantity without. Otherwise
