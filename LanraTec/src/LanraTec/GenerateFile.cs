@@ -57,9 +57,9 @@ namespace LanraTec
             {
                 if (tabImpostazioni == null) tabImpostazioni = context.tabImpostazionis.ToList();
 
-                tabImpostazioni ci = tabImpostazioni.FirstOrDefault(ci => ci.descrizione == NomeImpostazione);
+                tabImpostazioni impostazione = tabImpostazioni.FirstOrDefault(ci => ci.descrizione == NomeImpostazione);
 
-                return ci == null ? string.Empty : CleanText(ci.Valore.ToUpper());
+                return impostazione == null ? string.Empty : CleanText(impostazione.Valore.ToUpper());
             }
         }
 
@@ -580,11 +580,11 @@ namespace LanraTec
                     // a missing one, keeps them in the body as zero-amount lines.
                     EnmGestioneRigaDescrittiva gestioneRigaDescrittiva = EnmGestioneRigaDescrittiva.CorpoDocumento;
 
-                    string strTemp = context.tabImpostazionis
+                    string sGestioneRigaDescrittiva = context.tabImpostazionis
                         .Where(x => x.descrizione == "FE_GestioneRigaDescrittiva")
                         .Select(x => x.Valore).FirstOrDefault();
 
-                    if (strTemp == "1")
+                    if (sGestioneRigaDescrittiva == "1")
                         gestioneRigaDescrittiva = EnmGestioneRigaDescrittiva.Causale;
 
                     // Must run after the causale, the numbering and the DDT list owner (the first
@@ -696,7 +696,7 @@ namespace LanraTec
                         foreach (var datiPagamentoScadenzePagamenti in dbScadenzePagamenti)
                         {
                             var dettaglioPagamento = new DettaglioPagamento { ImportoPagamento = Math.Round(datiPagamentoScadenzePagamenti.ImportoPagamento, 2, MidpointRounding.AwayFromZero) };
-                            string strTMP = GetModalitaDiPagamentoPersonalizzata(datiPagamentoScadenzePagamenti.idTipologiaPagamento.Value);
+                            string strMPPersonalizzata = GetModalitaDiPagamentoPersonalizzata(datiPagamentoScadenzePagamenti.idTipologiaPagamento.Value);
 
                             // Type 0 is rejected even though the custom lookup above has already
                             // run for it.
@@ -706,7 +706,7 @@ namespace LanraTec
                             string strMP = "";
                             // A code stored on the payment type wins. Otherwise the built-in table
                             // is used, and an id missing from it becomes the same readable error.
-                            if (string.IsNullOrEmpty(strTMP))
+                            if (string.IsNullOrEmpty(strMPPersonalizzata))
                             {
                                 try
                                 {
@@ -718,7 +718,7 @@ namespace LanraTec
                                 }
                             }
                             else
-                                strMP = strTMP;
+                                strMP = strMPPersonalizzata;
                             
                             dettaglioPagamento.ModalitaPagamento = strMP;
                             // The IBAN is sent only with MP05 and only when the document has one.
@@ -1526,26 +1526,26 @@ namespace LanraTec
             // the linked receipt has at least one RT field filled.
             if (riga.tipoDocumentoFatturato == 9 && riga.idTestataDocumentoFatturato != null && riga.idTestataDocumentoFatturato > 0)
             {
-                var fs = ctx.tabTestateScontrinis.Where(x => x.idTestata == riga.idTestataDocumentoFatturato).FirstOrDefault();
+                var scontrino = ctx.tabTestateScontrinis.Where(x => x.idTestata == riga.idTestataDocumentoFatturato).FirstOrDefault();
 
-                if (fs != null)
+                if (scontrino != null)
                 {
-                    if ((!string.IsNullOrEmpty(fs.RT_numScontrino) && !string.IsNullOrWhiteSpace(fs.RT_numScontrino)) ||
-                        (!string.IsNullOrEmpty(fs.RT_numChiusura) && !string.IsNullOrWhiteSpace(fs.RT_numChiusura)) ||
-                        (!string.IsNullOrEmpty(fs.RT_matricolaFiscale) && !string.IsNullOrWhiteSpace(fs.RT_matricolaFiscale)) ||
-                        (!string.IsNullOrEmpty(fs.RT_DataScontrino) && !string.IsNullOrWhiteSpace(fs.RT_DataScontrino)))
+                    if ((!string.IsNullOrEmpty(scontrino.RT_numScontrino) && !string.IsNullOrWhiteSpace(scontrino.RT_numScontrino)) ||
+                        (!string.IsNullOrEmpty(scontrino.RT_numChiusura) && !string.IsNullOrWhiteSpace(scontrino.RT_numChiusura)) ||
+                        (!string.IsNullOrEmpty(scontrino.RT_matricolaFiscale) && !string.IsNullOrWhiteSpace(scontrino.RT_matricolaFiscale)) ||
+                        (!string.IsNullOrEmpty(scontrino.RT_DataScontrino) && !string.IsNullOrWhiteSpace(scontrino.RT_DataScontrino)))
                     {
                         var piGest = new AltriDatiGestionali();
                         piGest.TipoDato = "SCONTRINO";
-                        piGest.RiferimentoTesto = $"Sc. {fs.RT_numChiusura}-{fs.RT_numScontrino} del {fs.RT_DataScontrino}, Matr. {fs.RT_matricolaFiscale}";
+                        piGest.RiferimentoTesto = $"Sc. {scontrino.RT_numChiusura}-{scontrino.RT_numScontrino} del {scontrino.RT_DataScontrino}, Matr. {scontrino.RT_matricolaFiscale}";
 
                         // RiferimentoNumero is set only for an integer receipt number, and
                         // RiferimentoData only for a date that parses in the current culture. The
                         // text always lists all four fields, empty ones included.
-                        if (int.TryParse(fs.RT_numScontrino, out int iNum))
+                        if (int.TryParse(scontrino.RT_numScontrino, out int iNum))
                             piGest.RiferimentoNumero = iNum;
 
-                        if (DateTime.TryParse(fs.RT_DataScontrino, out DateTime dt))
+                        if (DateTime.TryParse(scontrino.RT_DataScontrino, out DateTime dt))
                             piGest.RiferimentoData = dt.Date;
 
                         dettaglioLinee.AltriDatiGestionali.Add(piGest);
