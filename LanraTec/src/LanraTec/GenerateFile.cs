@@ -1257,10 +1257,10 @@ namespace LanraTec
 
                 dettaglioLinee.AliquotaIVA = (decimal)ivaSpeseTrasporto.AliquotaIva.Value;
 
-                decimal dbArrotondamentoFix = (decimal)Math.Round(dbTestataFattura.SpeseTrasporto.Value, 2, MidpointRounding.AwayFromZero);
+                decimal importoSpeseTrasporto = (decimal)Math.Round(dbTestataFattura.SpeseTrasporto.Value, 2, MidpointRounding.AwayFromZero);
 
-                dettaglioLinee.PrezzoUnitario = dbArrotondamentoFix;
-                dettaglioLinee.PrezzoTotale = dbArrotondamentoFix;
+                dettaglioLinee.PrezzoUnitario = importoSpeseTrasporto;
+                dettaglioLinee.PrezzoTotale = importoSpeseTrasporto;
 
                 if (!string.IsNullOrEmpty(ivaSpeseTrasporto.Natura))
                 {
@@ -1270,7 +1270,7 @@ namespace LanraTec
                 string esigIva = ivaSpeseTrasporto.IdTipoAliquota == 5 ? "S" : "I";
 
                 AddLinea(ref numeroLinea, dettaglioLinee, fattura, riepilogo, null, esigIva, ivaSpeseTrasporto.Descrizione);
-                CalculateTotals(dbTestataFattura.CodiceIvaSpeseTrasporto, dettaglioLinee.AliquotaIVA, dbArrotondamentoFix,
+                CalculateTotals(dbTestataFattura.CodiceIvaSpeseTrasporto, dettaglioLinee.AliquotaIVA, importoSpeseTrasporto,
                     (decimal)Math.Round((dbTestataFattura.SpeseTrasporto.Value * ivaSpeseTrasporto.AliquotaIva.Value / 100), _usaCalcoloPrecisioneEstesa ? 5 : 2, MidpointRounding.AwayFromZero), MyTotals, MyTotalsCodiceIva);
 
             }
@@ -1284,10 +1284,10 @@ namespace LanraTec
 
                 dettaglioLinee.AliquotaIVA = (decimal)ivaSpeseIncasso.AliquotaIva.Value;
 
-                decimal dbArrotondamentoFix = (decimal)Math.Round(dbTestataFattura.SpeseIncasso.Value, 2, MidpointRounding.AwayFromZero);
+                decimal importoSpeseIncasso = (decimal)Math.Round(dbTestataFattura.SpeseIncasso.Value, 2, MidpointRounding.AwayFromZero);
 
-                dettaglioLinee.PrezzoUnitario = dbArrotondamentoFix;
-                dettaglioLinee.PrezzoTotale = dbArrotondamentoFix;
+                dettaglioLinee.PrezzoUnitario = importoSpeseIncasso;
+                dettaglioLinee.PrezzoTotale = importoSpeseIncasso;
 
                 if (!string.IsNullOrEmpty(ivaSpeseIncasso.Natura))
                 {
@@ -1297,7 +1297,7 @@ namespace LanraTec
                 string esigIva = ivaSpeseIncasso.IdTipoAliquota == 5 ? "S" : "I";
 
                 AddLinea(ref numeroLinea, dettaglioLinee, fattura, riepilogo, null, esigIva, ivaSpeseIncasso.Descrizione);
-                CalculateTotals(dbTestataFattura.CodiceIvaSpeseIncasso, dettaglioLinee.AliquotaIVA, dbArrotondamentoFix,
+                CalculateTotals(dbTestataFattura.CodiceIvaSpeseIncasso, dettaglioLinee.AliquotaIVA, importoSpeseIncasso,
                     (decimal)Math.Round((dbTestataFattura.SpeseIncasso.Value * ivaSpeseIncasso.AliquotaIva.Value / 100), _usaCalcoloPrecisioneEstesa ? 5 : 2, MidpointRounding.AwayFromZero), MyTotals, MyTotalsCodiceIva);
 
             }
@@ -1312,10 +1312,10 @@ namespace LanraTec
 
                 dettaglioLinee.AliquotaIVA = (decimal)ivaSpeseBollo.AliquotaIva.Value;
 
-                decimal dbArrotondamentoFix = (decimal)Math.Round(dbTestataFattura.SpeseBollo.Value, 2, MidpointRounding.AwayFromZero);
+                decimal importoSpeseBollo = (decimal)Math.Round(dbTestataFattura.SpeseBollo.Value, 2, MidpointRounding.AwayFromZero);
 
-                dettaglioLinee.PrezzoUnitario = dbArrotondamentoFix;
-                dettaglioLinee.PrezzoTotale = dbArrotondamentoFix;
+                dettaglioLinee.PrezzoUnitario = importoSpeseBollo;
+                dettaglioLinee.PrezzoTotale = importoSpeseBollo;
 
                 if (!string.IsNullOrEmpty(ivaSpeseBollo.Natura))
                 {
@@ -1325,7 +1325,7 @@ namespace LanraTec
                 string esigIva = ivaSpeseBollo.IdTipoAliquota == 5 ? "S" : "I";
 
                 AddLinea(ref numeroLinea, dettaglioLinee, fattura, riepilogo, null, esigIva, ivaSpeseBollo.Descrizione);
-                CalculateTotals(dbTestataFattura.CodiceIvaSpeseBollo, dettaglioLinee.AliquotaIVA, dbArrotondamentoFix,
+                CalculateTotals(dbTestataFattura.CodiceIvaSpeseBollo, dettaglioLinee.AliquotaIVA, importoSpeseBollo,
                     (decimal)Math.Round((dbTestataFattura.SpeseBollo.Value * ivaSpeseBollo.AliquotaIva.Value / 100), _usaCalcoloPrecisioneEstesa ? 5 : 2, MidpointRounding.AwayFromZero), MyTotals, MyTotalsCodiceIva);
 
             }
