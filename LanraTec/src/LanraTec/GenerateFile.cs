@@ -628,19 +628,19 @@ namespace LanraTec
                     // Residual difference between the stored gross total and the summaries.
                     // Example: summaries of 1220.00, a withholding of 200.00 and TotIvato 1020.01
                     // leave +0.01.
-                    decimal importoNetto = (decimal)dbTestataFattura.TotIvato + (decimal)dbTestataFattura.SplitPayment.GetValueOrDefault() - dbSommaImponibileIVA;
+                    decimal differenzaTotali = (decimal)dbTestataFattura.TotIvato + (decimal)dbTestataFattura.SplitPayment.GetValueOrDefault() - dbSommaImponibileIVA;
 
-                    importoNetto = Math.Round(importoNetto, 2, MidpointRounding.AwayFromZero);
+                    differenzaTotali = Math.Round(differenzaTotali, 2, MidpointRounding.AwayFromZero);
 
                     // Differenze residue di uno o due centesimi: arrotondamento sul totale o sull'imposta, altrimenti blocco
-                    decimal differenzaArrotondamento = Math.Abs(importoNetto);
+                    decimal differenzaArrotondamento = Math.Abs(differenzaTotali);
 
                     // One cent, positive: with the tag setting, it is moved from the total into
                     // Arrotondamento. Without it, it is added to the tax of the first summary at
                     // the highest rate. One cent negative without the tag setting is left as is.
                     if (differenzaArrotondamento == 0.01M)
                     {
-                        if (importoNetto > 0)
+                        if (differenzaTotali > 0)
                         {
                             if (bArrotondaTag)
                             {
@@ -649,7 +649,7 @@ namespace LanraTec
                             }
                             else
                             {
-                                riepilogo.FirstOrDefault(y => y.AliquotaIVA == riepilogo.Max(x => x.AliquotaIVA)).Imposta += importoNetto;
+                                riepilogo.FirstOrDefault(y => y.AliquotaIVA == riepilogo.Max(x => x.AliquotaIVA)).Imposta += differenzaTotali;
                             }
                         }
                         else if (bArrotondaTag)
@@ -663,7 +663,7 @@ namespace LanraTec
                         if (!bArrotondaTag)
                             throw new ValidationTestException(string.Format("Differenza di calcolo tra totale e imponibile + iva pari a {0} cent: procedura bloccata. Documento nr {1}. Contattare il supporto tecnico. ", differenzaArrotondamento, numeroFattura));
 
-                        if (importoNetto > 0)
+                        if (differenzaTotali > 0)
                         {
                             FE_Body.DatiGenerali.DatiGeneraliDocumento.ImportoTotaleDocumento -= differenzaArrotondamento;
                             FE_Body.DatiGenerali.DatiGeneraliDocumento.Arrotondamento = differenzaArrotondamento;
