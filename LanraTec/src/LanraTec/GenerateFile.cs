@@ -1607,17 +1607,17 @@ namespace LanraTec
                     // Recomputes the line from unit price and compounding percent discounts to see
                     // whether the XML would add up. Example: unit 10.00, quantity 3, discounts 10
                     // and 5 give 30 × 0.90 × 0.95 = 25.65, not 30 × 0.85 = 25.50.
-                    decimal importoConScontoFaltura = (decimal)dettaglioLinee.PrezzoUnitario * (decimal)dettaglioLinee.Quantita;
-                    importoConScontoFaltura = importoConScontoFaltura * (1 - (Math.Round((decimal)riga.Sconto1.GetValueOrDefault(), 2) / 100));
-                    importoConScontoFaltura = importoConScontoFaltura * (1 - (Math.Round((decimal)riga.Sconto2.GetValueOrDefault(), 2) / 100));
-                    importoConScontoFaltura = importoConScontoFaltura * (1 - (Math.Round((decimal)riga.Sconto3.GetValueOrDefault(), 2) / 100));
-                    importoConScontoFaltura = importoConScontoFaltura * (1 - (Math.Round((decimal)riga.Sconto4.GetValueOrDefault(), 2) / 100));
+                    decimal importoConScontoFattura = (decimal)dettaglioLinee.PrezzoUnitario * (decimal)dettaglioLinee.Quantita;
+                    importoConScontoFattura = importoConScontoFattura * (1 - (Math.Round((decimal)riga.Sconto1.GetValueOrDefault(), 2) / 100));
+                    importoConScontoFattura = importoConScontoFattura * (1 - (Math.Round((decimal)riga.Sconto2.GetValueOrDefault(), 2) / 100));
+                    importoConScontoFattura = importoConScontoFattura * (1 - (Math.Round((decimal)riga.Sconto3.GetValueOrDefault(), 2) / 100));
+                    importoConScontoFattura = importoConScontoFattura * (1 - (Math.Round((decimal)riga.Sconto4.GetValueOrDefault(), 2) / 100));
 
-                    importoConScontoFaltura = Math.Round(importoConScontoFaltura, 5, MidpointRounding.AwayFromZero);
+                    importoConScontoFattura = Math.Round(importoConScontoFattura, 5, MidpointRounding.AwayFromZero);
 
                     // Compared at 5 decimals. Any mismatch with the stored Imponibile means the
                     // percent discounts alone cannot express the line.
-                    if (Math.Round(importoConScontoFaltura, 5, MidpointRounding.AwayFromZero) != Math.Round((decimal)dettaglioLinee.PrezzoTotale, 5, MidpointRounding.AwayFromZero))
+                    if (Math.Round(importoConScontoFattura, 5, MidpointRounding.AwayFromZero) != Math.Round((decimal)dettaglioLinee.PrezzoTotale, 5, MidpointRounding.AwayFromZero))
                     {
                         // Se il parametro è abilitato forza la combinazione sconto + prezzo unitario a risultare coerente con il prezzo finale
                         if (bForzaScontoInScontoMaggiorazione)
