@@ -1607,7 +1607,7 @@ namespace LanraTec
                     // Recomputes the line from unit price and compounding percent discounts to see
                     // whether the XML would add up. Example: unit 10.00, quantity 3, discounts 10
                     // and 5 give 30 × 0.90 × 0.95 = 25.65, not 30 × 0.85 = 25.50.
-                    decimal importoConScontoFattura = (decimal)dettaglioLinee.PrezzoUnitario * (decimal)dettaglioLinee.Quantita;
+                    decimal importoConScontoFattura = dettaglioLinee.PrezzoUnitario * (decimal)dettaglioLinee.Quantita;
                     importoConScontoFattura = importoConScontoFattura * (1 - (Math.Round((decimal)riga.Sconto1.GetValueOrDefault(), 2) / 100));
                     importoConScontoFattura = importoConScontoFattura * (1 - (Math.Round((decimal)riga.Sconto2.GetValueOrDefault(), 2) / 100));
                     importoConScontoFattura = importoConScontoFattura * (1 - (Math.Round((decimal)riga.Sconto3.GetValueOrDefault(), 2) / 100));
@@ -1617,7 +1617,7 @@ namespace LanraTec
 
                     // Compared at 5 decimals. Any mismatch with the stored Imponibile means the
                     // percent discounts alone cannot express the line.
-                    if (Math.Round(importoConScontoFattura, 5, MidpointRounding.AwayFromZero) != Math.Round((decimal)dettaglioLinee.PrezzoTotale, 5, MidpointRounding.AwayFromZero))
+                    if (Math.Round(importoConScontoFattura, 5, MidpointRounding.AwayFromZero) != Math.Round(dettaglioLinee.PrezzoTotale, 5, MidpointRounding.AwayFromZero))
                     {
                         // Se il parametro è abilitato forza la combinazione sconto + prezzo unitario a risultare coerente con il prezzo finale
                         if (bForzaScontoInScontoMaggiorazione)
@@ -1626,8 +1626,8 @@ namespace LanraTec
                             // quantity matches the stored total. Example: unit 10.00, quantity 3,
                             // total 25.64 gives 25.64 / 3 = 8.546666… and a discount of 1.453333….
                             decimal qtyCalc = dettaglioLinee.Quantita.GetValueOrDefault(1);
-                            decimal UnitaDecimale = ((decimal)dettaglioLinee.PrezzoTotale) / qtyCalc;
-                            decimal scVal = (decimal)dettaglioLinee.PrezzoUnitario - UnitaDecimale;
+                            decimal UnitaDecimale = dettaglioLinee.PrezzoTotale / qtyCalc;
+                            decimal scVal = dettaglioLinee.PrezzoUnitario - UnitaDecimale;
 
                             decimal sValTemp = Math.Round(scVal, 8, MidpointRounding.AwayFromZero);
 
@@ -1638,7 +1638,7 @@ namespace LanraTec
                             for (int iScVal = 2; iScVal < 8; iScVal++)
                             {
                                 decimal sValTestRounded = Math.Round(scVal, iScVal, MidpointRounding.AwayFromZero);
-                                if (Math.Round((((decimal)dettaglioLinee.PrezzoUnitario - sValTestRounded) * qtyCalc), 2, MidpointRounding.AwayFromZero) == Math.Round((decimal)dettaglioLinee.PrezzoTotale, 2, MidpointRounding.AwayFromZero))
+                                if (Math.Round(((dettaglioLinee.PrezzoUnitario - sValTestRounded) * qtyCalc), 2, MidpointRounding.AwayFromZero) == Math.Round(dettaglioLinee.PrezzoTotale, 2, MidpointRounding.AwayFromZero))
                                 {
                                     sValTemp = sValTestRounded;
                                     break;
@@ -1650,7 +1650,7 @@ namespace LanraTec
                             dettaglioLinee.ScontoMaggiorazione.Clear();
                             dettaglioLinee.ScontoMaggiorazione.Add(new global::FatturaElettronica.Common.ScontoMaggiorazione
                             {
-                                Tipo = sValTemp >= (decimal)0 ? "SC" : "MG",
+                                Tipo = sValTemp >= 0 ? "SC" : "MG",
                                 Importo = Math.Abs(sValTemp)
                             });
 
@@ -1664,7 +1664,7 @@ namespace LanraTec
                             // only as text in AltriDatiGestionali.
                             dettaglioLinee.PrezzoTotale = Math.Round((decimal)riga.Imponibile, _usaCalcoloPrecisioneEstesa ? 2 : 5, MidpointRounding.AwayFromZero);
 
-                            if (Math.Round(dettaglioLinee.PrezzoUnitario * (decimal)dettaglioLinee.Quantita, 5, MidpointRounding.AwayFromZero) != Math.Round((decimal)dettaglioLinee.PrezzoTotale, 5, MidpointRounding.AwayFromZero))
+                            if (Math.Round(dettaglioLinee.PrezzoUnitario * (decimal)dettaglioLinee.Quantita, 5, MidpointRounding.AwayFromZero) != Math.Round(dettaglioLinee.PrezzoTotale, 5, MidpointRounding.AwayFromZero))
                             {
                                 dettaglioLinee.PrezzoUnitario = Math.Round((((decimal)riga.Imponibile) / dettaglioLinee.Quantita) ?? default(decimal), 8, MidpointRounding.AwayFromZero);
                             }
@@ -1691,8 +1691,8 @@ namespace LanraTec
                         // Extended precision works from the gross amount. Example:
                         // TotaleNettoSconto 24.40 at 22% with quantity 2 gives 20.00 / 2 =
                         // 10.00000000 per unit and a total of 20.00.
-                        dettaglioLinee.PrezzoUnitario = Math.Round(((decimal)riga.TotaleNettoSconto / (1 + dettaglioLinee.AliquotaIVA / 100)) / ((decimal?)dettaglioLinee.Quantita ?? 1), 8, MidpointRounding.AwayFromZero);
-                        dettaglioLinee.PrezzoTotale = Math.Round(dettaglioLinee.PrezzoUnitario * ((decimal?)dettaglioLinee.Quantita ?? 1), 2, MidpointRounding.AwayFromZero);
+                        dettaglioLinee.PrezzoUnitario = Math.Round(((decimal)riga.TotaleNettoSconto / (1 + dettaglioLinee.AliquotaIVA / 100)) / (dettaglioLinee.Quantita ?? 1), 8, MidpointRounding.AwayFromZero);
+                        dettaglioLinee.PrezzoTotale = Math.Round(dettaglioLinee.PrezzoUnitario * (dettaglioLinee.Quantita ?? 1), 2, MidpointRounding.AwayFromZero);
                     }
                     else
                     {
@@ -1702,7 +1702,7 @@ namespace LanraTec
                         dettaglioLinee.PrezzoUnitario = Math.Round((((decimal)riga.Imponibile) / dettaglioLinee.Quantita) ?? default(decimal), 5, MidpointRounding.AwayFromZero);
                         dettaglioLinee.PrezzoTotale = Math.Round((decimal)riga.Imponibile, 5, MidpointRounding.AwayFromZero);
 
-                        if (Math.Round(dettaglioLinee.PrezzoUnitario * (decimal)dettaglioLinee.Quantita, 5, MidpointRounding.AwayFromZero) != Math.Round((decimal)dettaglioLinee.PrezzoTotale, 5, MidpointRounding.AwayFromZero))
+                        if (Math.Round(dettaglioLinee.PrezzoUnitario * (decimal)dettaglioLinee.Quantita, 5, MidpointRounding.AwayFromZero) != Math.Round(dettaglioLinee.PrezzoTotale, 5, MidpointRounding.AwayFromZero))
                         {
                             dettaglioLinee.PrezzoUnitario = Math.Round((((decimal)riga.Imponibile) / dettaglioLinee.Quantita) ?? default(decimal), 8, MidpointRounding.AwayFromZero);
                         }
@@ -1712,9 +1712,9 @@ namespace LanraTec
             }
 
             // The unit price is capped at 8 decimals, whichever branch set it.
-            if (Math.Round((decimal)dettaglioLinee.PrezzoUnitario, 8, MidpointRounding.AwayFromZero) != (decimal)dettaglioLinee.PrezzoUnitario)
+            if (Math.Round(dettaglioLinee.PrezzoUnitario, 8, MidpointRounding.AwayFromZero) != dettaglioLinee.PrezzoUnitario)
             {
-                dettaglioLinee.PrezzoUnitario = Math.Round((decimal)dettaglioLinee.PrezzoUnitario, 8, MidpointRounding.AwayFromZero);
+                dettaglioLinee.PrezzoUnitario = Math.Round(dettaglioLinee.PrezzoUnitario, 8, MidpointRounding.AwayFromZero);
             }
 
             // The row's VAT code must exist in tabAliquoteIvas, otherwise generation stops.
@@ -1737,8 +1737,8 @@ namespace LanraTec
             if (dettaglioLinee.Quantita <= 0)
             {
                 dettaglioLinee.Quantita = dettaglioLinee.Quantita * iMoltiplicatoreSegno;
-                dettaglioLinee.PrezzoUnitario = Math.Abs((decimal)dettaglioLinee.PrezzoUnitario) * -1;
-                dettaglioLinee.PrezzoTotale = Math.Abs((decimal)dettaglioLinee.PrezzoTotale) * -1;
+                dettaglioLinee.PrezzoUnitario = Math.Abs(dettaglioLinee.PrezzoUnitario) * -1;
+                dettaglioLinee.PrezzoTotale = Math.Abs(dettaglioLinee.PrezzoTotale) * -1;
                 foreach (var sconto in dettaglioLinee.ScontoMaggiorazione)
                 {
                     if (sconto.Importo != null)
@@ -1756,7 +1756,7 @@ namespace LanraTec
                 dettaglioLinee.Quantita != 0 &&
                 riga.TotaleNettoSconto != null)
             {
-                decimal puIvato = Math.Round((decimal)riga.TotaleNettoSconto / ((decimal?)dettaglioLinee.Quantita ?? 1), 5, MidpointRounding.AwayFromZero);
+                decimal puIvato = Math.Round((decimal)riga.TotaleNettoSconto / (dettaglioLinee.Quantita ?? 1), 5, MidpointRounding.AwayFromZero);
                 dettaglioLinee.AltriDatiGestionali.Add(new global::FatturaElettronica.Ordinaria.FatturaElettronicaBody.DatiBeniServizi.AltriDatiGestionali
                 {
                     TipoDato = "PrzUnitIvt",
@@ -1782,9 +1782,9 @@ namespace LanraTec
             {
                 decimal lineaTotal = (dettaglioLinee.ScontoMaggiorazione != null && dettaglioLinee.ScontoMaggiorazione.Any())
                     ? dettaglioLinee.PrezzoTotale
-                    : dettaglioLinee.PrezzoUnitario * ((decimal?)dettaglioLinee.Quantita ?? 1);
+                    : dettaglioLinee.PrezzoUnitario * (dettaglioLinee.Quantita ?? 1);
                 CalculateTotals(riga.CodiceIva, (decimal)riga.AliquotaIva, lineaTotal,
-                    Math.Round((lineaTotal * (decimal)dettaglioLinee.AliquotaIVA / 100), 5, MidpointRounding.AwayFromZero), MyTotals, MyTotalsCodiceIva);
+                    Math.Round((lineaTotal * dettaglioLinee.AliquotaIVA / 100), 5, MidpointRounding.AwayFromZero), MyTotals, MyTotalsCodiceIva);
             }
             else
             {
@@ -1937,7 +1937,7 @@ namespace LanraTec
             {
                 decimal lineaTotal = (dettagliLinea.ScontoMaggiorazione != null && dettagliLinea.ScontoMaggiorazione.Any())
                     ? dettagliLinea.PrezzoTotale
-                    : dettagliLinea.PrezzoUnitario * ((decimal?)dettagliLinea.Quantita ?? 1);
+                    : dettagliLinea.PrezzoUnitario * (dettagliLinea.Quantita ?? 1);
                 datiRiepilogo.ImponibileImporto = Math.Round(datiRiepilogo.ImponibileImporto + lineaTotal, 5, MidpointRounding.AwayFromZero);
             }
             else
