@@ -554,9 +554,6 @@ namespace LanraTec
                         riep.ImponibileImporto = Math.Round(riep.ImponibileImporto, 2, MidpointRounding.AwayFromZero);
                     }
 
-                    var totalImponibile = riepilogo.Sum(x => x.ImponibileImporto);
-                    var totalImposta = riepilogo.Sum(x => x.Imposta);
-
                     // The expected total is rebuilt from the rounded summaries. Withholdings are
                     // then subtracted, so it can be compared with TotIvato plus split payment.
                     var totalImportoDaTotaliGenerati = riepilogo.Sum(x => x.ImponibileImporto) + riepilogo.Sum(x => x.Imposta);

@@ -610,8 +610,6 @@ namespace LanraTec
                     }
 
                     //verifico la diff tra imponibile + iva e tot fattura
-                    decimal MyImporto = riepilogo.Sum(x => x.ImponibileImporto);
-                    decimal MyImposta = riepilogo.Sum(x => x.Imposta);
                     decimal dbSommaImponibileIVA = riepilogo.Sum(x => x.ImponibileImporto) + riepilogo.Sum(x => x.Imposta);
                     dbSommaImponibileIVA = Math.Round(dbSommaImponibileIVA, 2, MidpointRounding.AwayFromZero);
 
