@@ -2294,7 +2294,7 @@ namespace LanraTec
 
         /// <summary>
         /// Controlli di formato sui codici fiscali italiani presenti in fattura, in aggiunta a quelli
-        /// proposti dalla validazione standard FatturaElettronicaSharp.
+        /// proposti dalla validazione standard FatturaElettronica.
         /// </summary>
         internal static List<ValidationFailure> ControllaIdentificativiItaliani(FatturaOrdinaria fattura)
         {
