@@ -1420,17 +1420,17 @@ namespace LanraTec
                             (!string.IsNullOrEmpty(infoScontrino.RT_DataScontrino) && !string.IsNullOrWhiteSpace(infoScontrino.RT_DataScontrino))                            
                         )
                     {
-                        DateTime precisaDataScontrino;
+                        DateTime dataScontrino;
                         var datiGestionali = new AltriDatiGestionali
                         {
                             TipoDato = "SCONTRINO",
                             RiferimentoTesto = "Sc. " + infoScontrino.RT_numChiusura + "-" + infoScontrino.RT_numScontrino + " del " + infoScontrino.RT_DataScontrino + ", Matr. " + infoScontrino.RT_matricolaFiscale
                         };
 
-                        Int32 precisoScontrino;
-                        if (Int32.TryParse(infoScontrino.RT_numScontrino, out precisoScontrino)) { datiGestionali.RiferimentoNumero = precisoScontrino; }
+                        Int32 numeroScontrino;
+                        if (Int32.TryParse(infoScontrino.RT_numScontrino, out numeroScontrino)) { datiGestionali.RiferimentoNumero = numeroScontrino; }
 
-                        if (DateTime.TryParse(infoScontrino.RT_DataScontrino, out precisaDataScontrino)) { datiGestionali.RiferimentoData = precisaDataScontrino.Date; }
+                        if (DateTime.TryParse(infoScontrino.RT_DataScontrino, out dataScontrino)) { datiGestionali.RiferimentoData = dataScontrino.Date; }
 
                         dettagliLinea.AltriDatiGestionali.Add(datiGestionali);
                     }
