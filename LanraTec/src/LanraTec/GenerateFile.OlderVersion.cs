@@ -1848,20 +1848,20 @@ namespace LanraTec
                             sqlCommand.Parameters.AddWithValue("@campo", CodiceCampo ?? "");
                             SqlDataReader reader = sqlCommand.ExecuteReader();
                             
-                            string CodiceCausaleTrovato = "";
+                            string valoreTrovato = "";
 
                             while (reader.Read())
                             {
-                                CodiceCausaleTrovato = (reader["Valore"] as string);
+                                valoreTrovato = (reader["Valore"] as string);
                             }
 
-                            if (string.IsNullOrEmpty(CodiceCausaleTrovato))
+                            if (string.IsNullOrEmpty(valoreTrovato))
                             {
                                 return "";
                             }
                             else
                             {
-                                return CleanText(CodiceCausaleTrovato);
+                                return CleanText(valoreTrovato);
                             }
                         }
                     }
@@ -1909,20 +1909,20 @@ namespace LanraTec
                             sqlCommand.CommandText = sSql;
                             SqlDataReader reader = sqlCommand.ExecuteReader();
 
-                            string CodiceCausaleTrovato = "";
+                            string valoreTrovato = "";
 
                             while (reader.Read())
                             {
-                                CodiceCausaleTrovato = (reader["modalitaPagamentoSDI"] as string);
+                                valoreTrovato = (reader["modalitaPagamentoSDI"] as string);
                             }
 
-                            if (string.IsNullOrEmpty(CodiceCausaleTrovato))
+                            if (string.IsNullOrEmpty(valoreTrovato))
                             {
                                 return "";
                             }
                             else
                             {
-                                return CodiceCausaleTrovato;
+                                return valoreTrovato;
                             }
                         }
                 }
@@ -1970,20 +1970,20 @@ namespace LanraTec
                             sqlCommand.CommandText = sSql;
                             SqlDataReader reader = sqlCommand.ExecuteReader();
 
-                            string CodiceCausaleTrovato = "";
+                            string valoreTrovato = "";
 
                             while (reader.Read())
                             {
-                                CodiceCausaleTrovato = (reader["EndPointId"] as string);
+                                valoreTrovato = (reader["EndPointId"] as string);
                             }
 
-                            if (string.IsNullOrEmpty(CodiceCausaleTrovato))
+                            if (string.IsNullOrEmpty(valoreTrovato))
                             {
                                 return "";
                             }
                             else
                             {
-                                return CodiceCausaleTrovato;
+                                return valoreTrovato;
                             }
                         }
                 }
@@ -2087,20 +2087,20 @@ namespace LanraTec
                             sqlCommand.Parameters.AddWithValue("@bollettario", strBollettario ?? "");
                             SqlDataReader reader = sqlCommand.ExecuteReader();
 
-                            string CodiceCausaleTrovato = "";
+                            string valoreTrovato = "";
 
                             while (reader.Read())
                             {
-                                CodiceCausaleTrovato = (reader["PathExportFattureXML"] as string);
+                                valoreTrovato = (reader["PathExportFattureXML"] as string);
                             }
 
-                            if (string.IsNullOrEmpty(CodiceCausaleTrovato))
+                            if (string.IsNullOrEmpty(valoreTrovato))
                             {
                                 return "";
                             }
                             else
                             {
-                                return CodiceCausaleTrovato;
+                                return valoreTrovato;
                             }
                         }
                 }
