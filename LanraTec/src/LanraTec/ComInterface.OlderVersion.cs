@@ -211,11 +211,11 @@ namespace LanraTec
             }
 
             GenerateFile g = new GenerateFile(connDBString);
-            string FileName = "";
-            bool forzaVecchioEsportatoreXml = false;
-            string envelopeIva = "";
-            string envelopeTotDocumento = "";
-            FatturaResult res = g.FatturaElettronica(idFattura, ref FileName, ref forzaVecchioEsportatoreXml, ref envelopeIva, ref envelopeTotDocumento);
+            string emailCliente = "";
+            bool isExportOnBollettarioSubFolder = false;
+            string bollettario = "";
+            string pathBollettario = "";
+            FatturaResult res = g.FatturaElettronica(idFattura, ref emailCliente, ref isExportOnBollettarioSubFolder, ref bollettario, ref pathBollettario);
             if (!res.IsValid)
             {
                 returnedEsito = "Errore produzione fattura " + string.Join<FluentValidation.Results.ValidationFailure>("; ", res.Errors);
@@ -245,7 +245,7 @@ namespace LanraTec
             {
                 ZalbeZo.Gestione2CSolution s = new ZalbeZo.Gestione2CSolution(User, Password,CodiceUfficio);
                 bool inviaMail = IsInviaEMail2CSolution(connDBString);
-                var sendResult = s.SendFatturaAttiva(res.Fattura, FileName, inviaMail);
+                var sendResult = s.SendFatturaAttiva(res.Fattura, emailCliente, inviaMail);
                 if (sendResult == null)
                     return "";
 

@@ -349,11 +349,11 @@ namespace LanraTec
 
             GenerateFile l = new GenerateFile(connDBString);
 
-            string xml = "";
-            bool toDownload = false;
-            string ivaFattura = "";
-            string natura = "";
-            FatturaResult r = l.FatturaElettronica(idFattura, ref xml, ref toDownload, ref ivaFattura, ref natura);
+            string emailCliente = "";
+            bool isExportOnBollettarioSubFolder = false;
+            string bollettario = "";
+            string pathBollettario = "";
+            FatturaResult r = l.FatturaElettronica(idFattura, ref emailCliente, ref isExportOnBollettarioSubFolder, ref bollettario, ref pathBollettario);
 
             if (!r.IsValid)
             {
@@ -389,7 +389,7 @@ namespace LanraTec
                 Gestione2CSolution gs = new Gestione2CSolution(User, Password, CodiceUfficio);
                 bool invioEmailAttiva = IsInviaEMail2CSolution(connDBString);
                 // GESTIONE2CSOLUTIONS SendFatturaAttiva invia anche una mail a seconda del parametro FatturaElettronica_InviaEMailFatturaProformaDa2CSolution letto da db
-                SendInvoiceResponse ris = gs.SendFatturaAttiva(r.Fattura, xml, invioEmailAttiva);
+                SendInvoiceResponse ris = gs.SendFatturaAttiva(r.Fattura, emailCliente, invioEmailAttiva);
 
                 if (ris == null)
                 {
