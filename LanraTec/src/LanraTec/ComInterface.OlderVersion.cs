@@ -40,7 +40,7 @@ namespace LanraTec
                     return false;
             }
 
-            GenerateFile cs = new GenerateFile(connDBString);
+            new GenerateFile(connDBString);
             ZalbeZo.Gestione2CSolution gs;
             ZalbeZo.ServiceReferenceFatturaPassiva.DatiFattura[] fs;
             bool result1 = false;
@@ -195,8 +195,8 @@ namespace LanraTec
                 return "Microsoft FrameWork 4.6.1 sembra non essere installato. Installare il framework e riavviare il PC per esportare la fattura.";
             }
 
-            GenerateFile g = new GenerateFile(connDBString);
-            string res = g.FatturaElettronicaSaveXML(idFattura, strPath);
+            GenerateFile generatore = new GenerateFile(connDBString);
+            string res = generatore.FatturaElettronicaSaveXML(idFattura, strPath);
             return res;
         }
 
@@ -210,12 +210,12 @@ namespace LanraTec
 
             }
 
-            GenerateFile g = new GenerateFile(connDBString);
+            GenerateFile generatore = new GenerateFile(connDBString);
             string emailCliente = "";
             bool isExportOnBollettarioSubFolder = false;
             string bollettario = "";
             string pathBollettario = "";
-            FatturaResult res = g.FatturaElettronica(idFattura, ref emailCliente, ref isExportOnBollettarioSubFolder, ref bollettario, ref pathBollettario);
+            FatturaResult res = generatore.FatturaElettronica(idFattura, ref emailCliente, ref isExportOnBollettarioSubFolder, ref bollettario, ref pathBollettario);
             if (!res.IsValid)
             {
                 returnedEsito = "Errore produzione fattura " + string.Join<FluentValidation.Results.ValidationFailure>("; ", res.Errors);
@@ -277,7 +277,7 @@ namespace LanraTec
 
         public Vb6Collection GetStatoFattureAttiveXgg(string connDBString, string User, string Password, string CodiceUfficio, int NumGiorni)
         {
-            GenerateFile g = new GenerateFile(connDBString);
+            new GenerateFile(connDBString);
             ZalbeZo.Gestione2CSolution s = new ZalbeZo.Gestione2CSolution(User, Password, CodiceUfficio);
 
             ZalbeZo.ServiceReferenceFatturaAttiva.ElectronicInvoiceResponse sendResult = s.GetStatoFattureAttive(NumGiorni);
@@ -303,7 +303,7 @@ namespace LanraTec
 
         public Vb6Collection GetSituazioneCreditiFattureElettroniche(string connDBString, string User, string Password, string CodiceUfficio, DateTime DataInizio, DateTime DataFine)
         {
-            GenerateFile g = new GenerateFile(connDBString);
+            new GenerateFile(connDBString);
             ZalbeZo.Gestione2CSolution s = new ZalbeZo.Gestione2CSolution(User, Password, CodiceUfficio);
 
             ZalbeZo.ServiceReferenceFatturaAttiva.ElectronicInvoiceStateCountersResponse sendResult = s.GetConteggiFatture(DataInizio, DataFine);

@@ -89,7 +89,7 @@ namespace LanraTec
                 }
             }
 
-            GenerateFile l = new GenerateFile(connDBString);
+            new GenerateFile(connDBString);
             Gestione2CSolution gs = new Gestione2CSolution(User, Password, "");
 
             DatiFattura[] datiFatture;
@@ -316,8 +316,8 @@ namespace LanraTec
             {
                 return "Microsoft FrameWork 4.6.1 sembra non essere installato. Installare il framework e riavviare il PC per esportare la fattura.";
             }
-            GenerateFile l = new GenerateFile(connDBString);
-            return l.FatturaElettronicaSaveXML(idFattura, strPath);
+            GenerateFile generatore = new GenerateFile(connDBString);
+            return generatore.FatturaElettronicaSaveXML(idFattura, strPath);
         }
         #endregion
 
@@ -347,13 +347,13 @@ namespace LanraTec
                 return "-1";
             }
 
-            GenerateFile l = new GenerateFile(connDBString);
+            GenerateFile generatore = new GenerateFile(connDBString);
 
             string emailCliente = "";
             bool isExportOnBollettarioSubFolder = false;
             string bollettario = "";
             string pathBollettario = "";
-            FatturaResult r = l.FatturaElettronica(idFattura, ref emailCliente, ref isExportOnBollettarioSubFolder, ref bollettario, ref pathBollettario);
+            FatturaResult r = generatore.FatturaElettronica(idFattura, ref emailCliente, ref isExportOnBollettarioSubFolder, ref bollettario, ref pathBollettario);
 
             if (!r.IsValid)
             {
