@@ -41,12 +41,12 @@ namespace LanraTec
             }
 
             new GenerateFile(connDBString);
-            ZalbeZo.Gestione2CSolution gs;
+            ZalbeZo.Gestione2CSolution gestione;
             ZalbeZo.ServiceReferenceFatturaPassiva.DatiFattura[] fs;
             bool result1 = false;
-            gs = new ZalbeZo.Gestione2CSolution(User, Password,"");
+            gestione = new ZalbeZo.Gestione2CSolution(User, Password,"");
             try {
-                fs = gs.GetFatturePassive(NumeroGiorniDiControllo);
+                fs = gestione.GetFatturePassive(NumeroGiorniDiControllo);
             }
             catch (Exception e) {
                 throw new Exception(@"Errore accesso portale 2CSolutions. Verificare la connessione internet o le credenziali immesse.");
@@ -54,7 +54,7 @@ namespace LanraTec
 
             foreach (var d in fs)
             {
-                ZalbeZo.ServiceReferenceFatturaPassiva.Fattura f = gs.GetFatturaPassiva(d.IdSdi);
+                ZalbeZo.ServiceReferenceFatturaPassiva.Fattura f = gestione.GetFatturaPassiva(d.IdSdi);
 
                 string partitaIvaMittenteFattura =  d.MittenteFattura.ToString();
                 partitaIvaMittenteFattura = partitaIvaMittenteFattura.Replace("\"", "");
@@ -243,9 +243,9 @@ namespace LanraTec
 
             try
             {
-                ZalbeZo.Gestione2CSolution s = new ZalbeZo.Gestione2CSolution(User, Password,CodiceUfficio);
+                ZalbeZo.Gestione2CSolution gestione = new ZalbeZo.Gestione2CSolution(User, Password,CodiceUfficio);
                 bool inviaMail = IsInviaEMail2CSolution(connDBString);
-                var sendResult = s.SendFatturaAttiva(res.Fattura, emailCliente, inviaMail);
+                var sendResult = gestione.SendFatturaAttiva(res.Fattura, emailCliente, inviaMail);
                 if (sendResult == null)
                     return "";
 
@@ -278,9 +278,9 @@ namespace LanraTec
         public Vb6Collection GetStatoFattureAttiveXgg(string connDBString, string User, string Password, string CodiceUfficio, int NumGiorni)
         {
             new GenerateFile(connDBString);
-            ZalbeZo.Gestione2CSolution s = new ZalbeZo.Gestione2CSolution(User, Password, CodiceUfficio);
+            ZalbeZo.Gestione2CSolution gestione = new ZalbeZo.Gestione2CSolution(User, Password, CodiceUfficio);
 
-            ZalbeZo.ServiceReferenceFatturaAttiva.ElectronicInvoiceResponse sendResult = s.GetStatoFattureAttive(NumGiorni);
+            ZalbeZo.ServiceReferenceFatturaAttiva.ElectronicInvoiceResponse sendResult = gestione.GetStatoFattureAttive(NumGiorni);
 
             Vb6Collection r = new Vb6Collection();
 
@@ -304,9 +304,9 @@ namespace LanraTec
         public Vb6Collection GetSituazioneCreditiFattureElettroniche(string connDBString, string User, string Password, string CodiceUfficio, DateTime DataInizio, DateTime DataFine)
         {
             new GenerateFile(connDBString);
-            ZalbeZo.Gestione2CSolution s = new ZalbeZo.Gestione2CSolution(User, Password, CodiceUfficio);
+            ZalbeZo.Gestione2CSolution gestione = new ZalbeZo.Gestione2CSolution(User, Password, CodiceUfficio);
 
-            ZalbeZo.ServiceReferenceFatturaAttiva.ElectronicInvoiceStateCountersResponse sendResult = s.GetConteggiFatture(DataInizio, DataFine);
+            ZalbeZo.ServiceReferenceFatturaAttiva.ElectronicInvoiceStateCountersResponse sendResult = gestione.GetConteggiFatture(DataInizio, DataFine);
 
             Vb6Collection r = new Vb6Collection();
 
@@ -373,7 +373,7 @@ namespace LanraTec
         }
         #endregion
 
-        private bool InviaSaldoCrediti(string connDBString, string User, ZalbeZo.Gestione2CSolution g)
+        private bool InviaSaldoCrediti(string connDBString, string User, ZalbeZo.Gestione2CSolution gestione)
         {
             using (SqlConnection conn = new SqlConnection())
             {
@@ -393,7 +393,7 @@ namespace LanraTec
                     {
                         string partitaIvaCliente = reader["PartitaIva"] as string;
                         if (partitaIvaCliente != "")
-                            g.SendCreditiUtilizzatiToServer(partitaIvaCliente, "1.22");
+                            gestione.SendCreditiUtilizzatiToServer(partitaIvaCliente, "1.22");
                     }
                 }
             }

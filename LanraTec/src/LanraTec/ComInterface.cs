@@ -90,14 +90,14 @@ namespace LanraTec
             }
 
             new GenerateFile(connDBString);
-            Gestione2CSolution gs = new Gestione2CSolution(User, Password, "");
+            Gestione2CSolution gestione = new Gestione2CSolution(User, Password, "");
 
             DatiFattura[] datiFatture;
             Fattura f;
 
             try
             {
-                datiFatture = gs.GetFatturePassive(NumeroGiorniDiControllo);
+                datiFatture = gestione.GetFatturePassive(NumeroGiorniDiControllo);
             }
             catch (Exception)
             {
@@ -108,7 +108,7 @@ namespace LanraTec
             foreach (DatiFattura df in datiFatture)
             {
                 // Ottiene la fattura passiva dal server 2C Solutions
-                f = gs.GetFatturaPassiva(df.IdSdi);
+                f = gestione.GetFatturaPassiva(df.IdSdi);
 
                 string op;
 
@@ -386,10 +386,10 @@ namespace LanraTec
 
             try
             {
-                Gestione2CSolution gs = new Gestione2CSolution(User, Password, CodiceUfficio);
+                Gestione2CSolution gestione = new Gestione2CSolution(User, Password, CodiceUfficio);
                 bool invioEmailAttiva = IsInviaEMail2CSolution(connDBString);
                 // GESTIONE2CSOLUTIONS SendFatturaAttiva invia anche una mail a seconda del parametro FatturaElettronica_InviaEMailFatturaProformaDa2CSolution letto da db
-                SendInvoiceResponse ris = gs.SendFatturaAttiva(r.Fattura, emailCliente, invioEmailAttiva);
+                SendInvoiceResponse ris = gestione.SendFatturaAttiva(r.Fattura, emailCliente, invioEmailAttiva);
 
                 if (ris == null)
                 {
@@ -433,8 +433,8 @@ namespace LanraTec
         {
             new GenerateFile(connDBString);
 
-            Gestione2CSolution gs = new Gestione2CSolution(User, Password, CodiceUfficio);
-            ElectronicInvoiceResponse risultati = gs.GetStatoFattureAttive(NumGiorni);
+            Gestione2CSolution gestione = new Gestione2CSolution(User, Password, CodiceUfficio);
+            ElectronicInvoiceResponse risultati = gestione.GetStatoFattureAttive(NumGiorni);
 
             Vb6Collection rt = new Vb6Collection();
 
@@ -477,8 +477,8 @@ namespace LanraTec
         {
             new GenerateFile(connDBString);
 
-            Gestione2CSolution gs = new Gestione2CSolution(User, Password, CodiceUfficio);
-            var l = gs.GetConteggiFatture(DataInizio, DataFine);
+            Gestione2CSolution gestione = new Gestione2CSolution(User, Password, CodiceUfficio);
+            var l = gestione.GetConteggiFatture(DataInizio, DataFine);
             Vb6Collection rt = new Vb6Collection();
             int index = 0;
             if (l != null)
@@ -579,7 +579,7 @@ namespace LanraTec
 
         private bool InviaSaldoCrediti(string connDBString,
                                     string User,
-                                    Gestione2CSolution g)
+                                    Gestione2CSolution gestione)
         {
             using (var conn = new SqlConnection())
             {
@@ -605,7 +605,7 @@ namespace LanraTec
                         string pIva = r["PartitaIva"] as string;
                         if (pIva != "")
                         {
-                            g.SendCreditiUtilizzatiToServer(pIva, "1.22");
+                            gestione.SendCreditiUtilizzatiToServer(pIva, "1.22");
                         }
                     }
                 }
