@@ -54,7 +54,7 @@ namespace LanraTec
 
             foreach (var d in fs)
             {
-                ZalbeZo.ServiceReferenceFatturaPassiva.Fattura f = gestione.GetFatturaPassiva(d.IdSdi);
+                ZalbeZo.ServiceReferenceFatturaPassiva.Fattura fattura = gestione.GetFatturaPassiva(d.IdSdi);
 
                 string partitaIvaMittenteFattura =  d.MittenteFattura.ToString();
                 partitaIvaMittenteFattura = partitaIvaMittenteFattura.Replace("\"", "");
@@ -67,7 +67,7 @@ namespace LanraTec
                 if (!File.Exists(FileXml) && !File.Exists(FileXmlImp))
                 {
                     result1 = true;
-                    File.WriteAllBytes(FileXml, f.FileFattura);
+                    File.WriteAllBytes(FileXml, fattura.FileFattura);
                     string FileHtml = PathFile + @"Html\" + sNomeFile;
                     CreaHtmlFatturaPassiva(PathFileXsl, FileXml, FileHtml + ".html");
                 }

@@ -93,7 +93,7 @@ namespace LanraTec
             Gestione2CSolution gestione = new Gestione2CSolution(User, Password, "");
 
             DatiFattura[] datiFatture;
-            Fattura f;
+            Fattura fattura;
 
             try
             {
@@ -108,23 +108,23 @@ namespace LanraTec
             foreach (DatiFattura df in datiFatture)
             {
                 // Ottiene la fattura passiva dal server 2C Solutions
-                f = gestione.GetFatturaPassiva(df.IdSdi);
+                fattura = gestione.GetFatturaPassiva(df.IdSdi);
 
-                string op;
+                string mittente;
 
-                op = df.MittenteFattura.ToString();
-                op = op.Replace("\"", "");
+                mittente = df.MittenteFattura.ToString();
+                mittente = mittente.Replace("\"", "");
 
-                string nomeZipSenzaEstensione;
+                string nomeFile;
 
-                nomeZipSenzaEstensione = df.DataSdi.Year.ToString() + df.DataSdi.Month.ToString();
-                nomeZipSenzaEstensione = nomeZipSenzaEstensione + df.DataSdi.Day.ToString() + op + df.NomeFile;
+                nomeFile = df.DataSdi.Year.ToString() + df.DataSdi.Month.ToString();
+                nomeFile = nomeFile + df.DataSdi.Day.ToString() + mittente + df.NomeFile;
 
                 // Percorso del file xml selezionato
-                string inputFile = PathFile + @"Xml\" + nomeZipSenzaEstensione;
+                string inputFile = PathFile + @"Xml\" + nomeFile;
                 string importedFile;
-                importedFile = PathFile + @"Xml\Imported\" + nomeZipSenzaEstensione;
-                string output = PathFile + @"Html\" + nomeZipSenzaEstensione + ".html";
+                importedFile = PathFile + @"Xml\Imported\" + nomeFile;
+                string output = PathFile + @"Html\" + nomeFile + ".html";
 
                 if (!IsPathInsideFolder(PathFile + @"Xml\", inputFile) ||
                     !IsPathInsideFolder(PathFile + @"Xml\Imported\", importedFile) ||
@@ -137,7 +137,7 @@ namespace LanraTec
                 {
                     // Salvataggio diretto del file
                     importate = true;
-                    File.WriteAllBytes(inputFile, f.FileFattura);
+                    File.WriteAllBytes(inputFile, fattura.FileFattura);
 
 
                     CreaHtmlFatturaPassiva(PathFileXsl, inputFile, output);
