@@ -126,7 +126,7 @@ namespace LanraTec
                 List<DTOFileXml> importedFilesList = importer.LoadListaFiles(invoices, folderNameIfAbilitato);
 
                 
-                string DortxslFile = Util.GetKeyValue("FatturaElettronica_PathXslFattureAcquisto", "");
+                string pathXsl = Util.GetKeyValue("FatturaElettronica_PathXslFattureAcquisto", "");
                 string sCompletePathAndHtmlFileName = "";
                 foreach(DTOFileXml dto in importedFilesList)
                 {
@@ -139,7 +139,7 @@ namespace LanraTec
 
                         sCompletePathAndHtmlFileName = sPath + "\\..\\Html\\" + sFilename + ".html";
 
-                        CreaHtmlFatturaPassiva(DortxslFile, dto.CompletePathAndFileName, sCompletePathAndHtmlFileName);
+                        CreaHtmlFatturaPassiva(pathXsl, dto.CompletePathAndFileName, sCompletePathAndHtmlFileName);
                         string sImportedFile = Path.Combine(pathDest, Path.GetFileName(dto.CompletePathAndFileName));
                         if (File.Exists(sImportedFile))
                             File.Delete(sImportedFile);

@@ -198,15 +198,15 @@ namespace LanraTec
             // Controllo ESISTENZA della struttura ImportFatturaElettronica
             try
             {
-                string importFile = percorso + "Xml\\";
-                if (!Directory.Exists(importFile))
+                string importFolder = percorso + "Xml\\";
+                if (!Directory.Exists(importFolder))
                 {
-                    Directory.CreateDirectory(importFile);
+                    Directory.CreateDirectory(importFolder);
                 }
-                importFile = percorso + "Xml\\Imported\\";
-                if (!Directory.Exists(importFile))
+                importFolder = percorso + "Xml\\Imported\\";
+                if (!Directory.Exists(importFolder))
                 {
-                    Directory.CreateDirectory(importFile);
+                    Directory.CreateDirectory(importFolder);
                 }
 
                 string bollettario = new DirectoryInfo(percorso).Name;
@@ -218,22 +218,22 @@ namespace LanraTec
                 }
 
 
-                ImportFatturePassiveGUI.ImportForm i = new ImportFatturePassiveGUI.ImportForm(percorso);
+                ImportFatturePassiveGUI.ImportForm form = new ImportFatturePassiveGUI.ImportForm(percorso);
                 List<string> lista;
 
                 if (autoImport)
                 {
-                    lista = i.GetAllInvoicesWithoutShowForm();
+                    lista = form.GetAllInvoicesWithoutShowForm();
                 }
                 else
                 {
-                    lista = i.Show();
+                    lista = form.Show();
                 }
 
                 ImportXMLOnPrimaNota importLib = new ImportXMLOnPrimaNota(connDBString);
                 var listaDati = importLib.LoadListaFiles(lista, bollettario);
 
-                string pathXslh = Util.GetKeyValue("FatturaElettronica_PathXslFattureAcquisto", "");
+                string pathXsl = Util.GetKeyValue("FatturaElettronica_PathXslFattureAcquisto", "");
 
                 string htmlCompletePathAndFileName = "";
                 foreach (var dati in listaDati)
@@ -248,9 +248,9 @@ namespace LanraTec
                         }
                         htmlCompletePathAndFileName = path + @"\..\Html\" + nomeFile + ".html";
                         //Crea HTML
-                        CreaHtmlFatturaPassiva(pathXslh, dati.CompletePathAndFileName, htmlCompletePathAndFileName);
+                        CreaHtmlFatturaPassiva(pathXsl, dati.CompletePathAndFileName, htmlCompletePathAndFileName);
                         //Move
-                        string importato = Path.Combine(importFile, Path.GetFileName(dati.CompletePathAndFileName));
+                        string importato = Path.Combine(importFolder, Path.GetFileName(dati.CompletePathAndFileName));
                         if (File.Exists(importato))
                         {
                             File.Delete(importato);
@@ -280,13 +280,13 @@ namespace LanraTec
                             MessageBox.Show("Nessuna fattura importata.", "Importazione non effettuata", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             break;
                         case 1:
-                            MessageBox.Show("E' stata importata correttamente una fattura, ed è stata spostata in " + importFile + ".", "Importazione completata", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            MessageBox.Show("E' stata importata correttamente una fattura, ed è stata spostata in " + importFolder + ".", "Importazione completata", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             break;
                         default:
                             MessageBox.Show(string.Format("Sono state importate correttamente {0} fatture. " +
                                                          "Le fatture sono state spostate in {1}.",
                                 listaDati.Count(d => d.IsOk),
-                                importFile), "Importazione completata", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                importFolder), "Importazione completata", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             break;
                     }
                 }
