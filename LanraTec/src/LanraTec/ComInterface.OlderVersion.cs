@@ -280,12 +280,12 @@ namespace LanraTec
             new GenerateFile(connDBString);
             ZalbeZo.Gestione2CSolution gestione = new ZalbeZo.Gestione2CSolution(User, Password, CodiceUfficio);
 
-            ZalbeZo.ServiceReferenceFatturaAttiva.ElectronicInvoiceResponse sendResult = gestione.GetStatoFattureAttive(NumGiorni);
+            ZalbeZo.ServiceReferenceFatturaAttiva.ElectronicInvoiceResponse risultati = gestione.GetStatoFattureAttive(NumGiorni);
 
             Vb6Collection r = new Vb6Collection();
 
-            if (sendResult != null){
-                foreach (ZalbeZo.ServiceReferenceFatturaAttiva.ElectronicInvoice f in sendResult.ElectronicInvoices)
+            if (risultati != null){
+                foreach (ZalbeZo.ServiceReferenceFatturaAttiva.ElectronicInvoice f in risultati.ElectronicInvoices)
                 {
                     DTOFatturaElettronicaAttivaAnswer item = new DTOFatturaElettronicaAttivaAnswer();
                     item.IdSdi = f.IdSdi.ToString();
@@ -306,14 +306,14 @@ namespace LanraTec
             new GenerateFile(connDBString);
             ZalbeZo.Gestione2CSolution gestione = new ZalbeZo.Gestione2CSolution(User, Password, CodiceUfficio);
 
-            ZalbeZo.ServiceReferenceFatturaAttiva.ElectronicInvoiceStateCountersResponse sendResult = gestione.GetConteggiFatture(DataInizio, DataFine);
+            ZalbeZo.ServiceReferenceFatturaAttiva.ElectronicInvoiceStateCountersResponse conteggi = gestione.GetConteggiFatture(DataInizio, DataFine);
 
             Vb6Collection r = new Vb6Collection();
 
 
             int i = 0;
-            if (sendResult != null){
-                foreach (ZalbeZo.ServiceReferenceFatturaAttiva.ElectronicInvoiceStateCountersAllData f in sendResult.Results)
+            if (conteggi != null){
+                foreach (ZalbeZo.ServiceReferenceFatturaAttiva.ElectronicInvoiceStateCountersAllData f in conteggi.Results)
                 {
                     i = i + 1;
                     var item = new DTORisultatiCreditiFE

@@ -442,18 +442,18 @@ namespace LanraTec
             {
                 foreach (var stato in risultati.ElectronicInvoices)
                 {
-                    DTOFatturaElettronicaAttivaAnswer c = new DTOFatturaElettronicaAttivaAnswer();
-                    c.IdSdi = stato.IdSdi.ToString();
-                    c.dataEsito = stato.DataEsito ?? new DateTime(2000, 1, 1);
-                    c.DataRicezioneDocumento = stato.DataRicezioneSdi ?? new DateTime(2000, 1, 1);
-                    c.MessaggioEsito = stato.MessaggioEsito;
+                    DTOFatturaElettronicaAttivaAnswer esito = new DTOFatturaElettronicaAttivaAnswer();
+                    esito.IdSdi = stato.IdSdi.ToString();
+                    esito.dataEsito = stato.DataEsito ?? new DateTime(2000, 1, 1);
+                    esito.DataRicezioneDocumento = stato.DataRicezioneSdi ?? new DateTime(2000, 1, 1);
+                    esito.MessaggioEsito = stato.MessaggioEsito;
 
                     object o1;
                     object o2;
                     object o3;
                     object o4;
 
-                    o1 = c;
+                    o1 = esito;
                     o2 = new object();
                     o3 = new object();
                     o4 = new object();
@@ -478,12 +478,12 @@ namespace LanraTec
             new GenerateFile(connDBString);
 
             Gestione2CSolution gestione = new Gestione2CSolution(User, Password, CodiceUfficio);
-            var l = gestione.GetConteggiFatture(DataInizio, DataFine);
+            var conteggi = gestione.GetConteggiFatture(DataInizio, DataFine);
             Vb6Collection rt = new Vb6Collection();
             int index = 0;
-            if (l != null)
+            if (conteggi != null)
             {
-                foreach (var item in l.Results)
+                foreach (var item in conteggi.Results)
                 {
                     index++;
 
