@@ -292,8 +292,8 @@ namespace LanraTec
                     item.dataEsito = (f.DataEsito ?? new DateTime(2000, 1, 1));
                     item.DataRicezioneDocumento = (f.DataRicezioneSdi ?? new DateTime(2000, 1, 1));
                     item.MessaggioEsito = f.MessaggioEsito;
-                    object o1 = item; object o2 = new Object(); object o3 = new Object(); object o4 = new Object();
-                    r.Add(ref o1, ref o2, ref o3, ref o4);
+                    object elemento = item; object chiave = new Object(); object prima = new Object(); object dopo = new Object();
+                    r.Add(ref elemento, ref chiave, ref prima, ref dopo);
 
                 }
             }
@@ -327,8 +327,8 @@ namespace LanraTec
                         AttiveTotaleFatture = f.Attive_TotaleFatture.ToString(),
                         PassiveTotaleFatture = f.Passive_TotaleFatture.ToString(),
                     };
-                    object o1 = item; object o2 = new Object(); object o3 = new Object(); object o4 = new Object();
-                    r.Add(ref o1, ref o2, ref o3, ref o4);
+                    object elemento = item; object chiave = new Object(); object prima = new Object(); object dopo = new Object();
+                    r.Add(ref elemento, ref chiave, ref prima, ref dopo);
 
                 }
             }

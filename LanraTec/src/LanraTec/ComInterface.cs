@@ -448,17 +448,17 @@ namespace LanraTec
                     esito.DataRicezioneDocumento = stato.DataRicezioneSdi ?? new DateTime(2000, 1, 1);
                     esito.MessaggioEsito = stato.MessaggioEsito;
 
-                    object o1;
-                    object o2;
-                    object o3;
-                    object o4;
+                    object elemento;
+                    object chiave;
+                    object prima;
+                    object dopo;
 
-                    o1 = esito;
-                    o2 = new object();
-                    o3 = new object();
-                    o4 = new object();
+                    elemento = esito;
+                    chiave = new object();
+                    prima = new object();
+                    dopo = new object();
 
-                    rt.Add(ref o1, ref o2, ref o3, ref o4);
+                    rt.Add(ref elemento, ref chiave, ref prima, ref dopo);
                 }
             }
             return rt;
@@ -499,17 +499,17 @@ namespace LanraTec
                         PassiveTotaleFatture = item.Passive_TotaleFatture.ToString()
                     };
 
-                    object o1;
-                    object o2;
-                    object o3;
-                    object o4;
+                    object elemento;
+                    object chiave;
+                    object prima;
+                    object dopo;
 
-                    o1 = res;
-                    o2 = new object();
-                    o3 = new object();
-                    o4 = new object();
+                    elemento = res;
+                    chiave = new object();
+                    prima = new object();
+                    dopo = new object();
 
-                    rt.Add(ref o1, ref o2, ref o3, ref o4);
+                    rt.Add(ref elemento, ref chiave, ref prima, ref dopo);
                 }
             }
             return rt;
