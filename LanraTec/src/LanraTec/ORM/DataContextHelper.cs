@@ -16,7 +16,7 @@ namespace LanraTec.ORM
             // .Value throws.
             int? newId = -1;
             context.GetNewId(schema, tableName, columnName, true, ref newId);
-            return Convert.ToInt32(newId.Value);
+            return newId.Value;
         }
     }
 }
