@@ -196,8 +196,7 @@ namespace LanraTec
             }
 
             GenerateFile generatore = new GenerateFile(connDBString);
-            string res = generatore.FatturaElettronicaSaveXML(idFattura, strPath);
-            return res;
+            return generatore.FatturaElettronicaSaveXML(idFattura, strPath);
         }
 
         public string InviaFatturaElettronica(int idFattura, string connDBString, string User, string Password, string CodiceUfficio, ref string returnedEsito)
