@@ -30,7 +30,7 @@ namespace LanraTec
         /// Reads a value under the current user's Options key; a missing key, missing value or any
         /// exception yields defaultValue, so callers never see null.
         /// </summary>
-        public static string GetKeyValue(string keyValue, string defaultValue = "")
+        public static string GetKeyValue(string valueName, string defaultValue = "")
         {
             try
             {
@@ -38,7 +38,7 @@ namespace LanraTec
                 {
                     // OpenSubKey returns null when the key is absent, hence the null-conditional
                     // call.
-                    object objRegistryValue = key?.GetValue(keyValue);
+                    object objRegistryValue = key?.GetValue(valueName);
                     if (objRegistryValue != null)
                         return objRegistryValue.ToString();
                 }
