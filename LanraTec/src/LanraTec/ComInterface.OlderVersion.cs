@@ -42,17 +42,17 @@ namespace LanraTec
 
             new GenerateFile(connDBString);
             ZalbeZo.Gestione2CSolution gestione;
-            ZalbeZo.ServiceReferenceFatturaPassiva.DatiFattura[] fs;
-            bool result1 = false;
+            ZalbeZo.ServiceReferenceFatturaPassiva.DatiFattura[] datiFatture;
+            bool importate = false;
             gestione = new ZalbeZo.Gestione2CSolution(User, Password,"");
             try {
-                fs = gestione.GetFatturePassive(NumeroGiorniDiControllo);
+                datiFatture = gestione.GetFatturePassive(NumeroGiorniDiControllo);
             }
             catch (Exception e) {
                 throw new Exception(@"Errore accesso portale 2CSolutions. Verificare la connessione internet o le credenziali immesse.");
             }
 
-            foreach (var d in fs)
+            foreach (var d in datiFatture)
             {
                 ZalbeZo.ServiceReferenceFatturaPassiva.Fattura fattura = gestione.GetFatturaPassiva(d.IdSdi);
 
@@ -66,14 +66,14 @@ namespace LanraTec
                 string FileXmlImp = PathFile + @"Xml\Imported\" + sNomeFile;
                 if (!File.Exists(FileXml) && !File.Exists(FileXmlImp))
                 {
-                    result1 = true;
+                    importate = true;
                     File.WriteAllBytes(FileXml, fattura.FileFattura);
                     string FileHtml = PathFile + @"Html\" + sNomeFile;
                     CreaHtmlFatturaPassiva(PathFileXsl, FileXml, FileHtml + ".html");
                 }
 
             }
-            return result1;
+            return importate;
         }
 
         public bool ImportFatturePassive(string connDBString, string loadXmlFromThisDirectory,out string resString, out string resInnerExeption)
@@ -417,10 +417,10 @@ namespace LanraTec
                     SqlDataReader reader = cmd.ExecuteReader();
                     while (reader.Read())
                     {
-                        string x = reader["valore"] as string;
-                        if (!string.IsNullOrEmpty(x))
+                        string valore = reader["valore"] as string;
+                        if (!string.IsNullOrEmpty(valore))
                         {
-                            return x == "1";
+                            return valore == "1";
                         }
                     }
                 }
@@ -452,10 +452,10 @@ namespace LanraTec
                     SqlDataReader reader = cmd.ExecuteReader();
                     while (reader.Read())
                     {
-                        string x = reader["PartitaIva"] as string;
-                        if (!string.IsNullOrEmpty(x))
+                        string partitaIva = reader["PartitaIva"] as string;
+                        if (!string.IsNullOrEmpty(partitaIva))
                         {
-                            return x;
+                            return partitaIva;
                         }
                     }
                 }
