@@ -359,33 +359,33 @@ namespace DueImportXMLPrimaNota
                 c.tabPrimaNota_Intestaziones.InsertOnSubmit(testata);
 
                 //IMPORTI
-                foreach (var pagamento in fae.DatiBeniServizi.DatiRiepilogo)
+                foreach (var riepilogo in fae.DatiBeniServizi.DatiRiepilogo)
                 {
                     tabAliquoteIva aliquota;
                     // Rows with a non-zero rate are matched by rate. Zero-rate rows are matched by
                     // Natura, since exempt or non-taxable VAT is told apart by its nature code.
-                    if (pagamento.AliquotaIVA > 0)
+                    if (riepilogo.AliquotaIVA > 0)
                     {
                         // The cached rate is a double and is converted to decimal before
                         // comparing. A stored 22.0 matches 22.00 from the XML.
-                        aliquota = _tabAliquoteIva.FirstOrDefault(ci => (decimal) ci.AliquotaIva.GetValueOrDefault() == pagamento.AliquotaIVA);
+                        aliquota = _tabAliquoteIva.FirstOrDefault(ci => (decimal) ci.AliquotaIva.GetValueOrDefault() == riepilogo.AliquotaIVA);
                     }
                     else
                     {
-                        aliquota = _tabAliquoteIva.FirstOrDefault(ci => ci.Natura == pagamento.Natura);
+                        aliquota = _tabAliquoteIva.FirstOrDefault(ci => ci.Natura == riepilogo.Natura);
                     }
                     if (aliquota == null)
                     {
                         // Any summary row with no matching VAT code aborts the whole invoice,
                         // because nothing has been submitted yet.
-                        throw new Exception(String.Format("Errore anagrafica aliquote iva: natura {0} non trovata per pagamento con aliquota {1} e natura {2}", pagamento.Natura, pagamento.AliquotaIVA, pagamento.Natura));
+                        throw new Exception(String.Format("Errore anagrafica aliquote iva: natura {0} non trovata per pagamento con aliquota {1} e natura {2}", riepilogo.Natura, riepilogo.AliquotaIVA, riepilogo.Natura));
                     }
                     var importo = new tabPrimaNota_Importi();
                     importo.ID = c.GetNewIdLazy("tabPrimaNota_Importi");
                     importo.CodiceIva = aliquota.Codice;
-                    importo.AliquotaIva = (double) pagamento.AliquotaIVA;
-                    importo.Imponibile = (double) pagamento.ImponibileImporto;
-                    importo.Iva = (double) pagamento.Imposta;
+                    importo.AliquotaIva = (double) riepilogo.AliquotaIVA;
+                    importo.Imponibile = (double) riepilogo.ImponibileImporto;
+                    importo.Iva = (double) riepilogo.Imposta;
                     importo.idPrimaNota = testata.ID;
                     importo.DataAgg = DateTime.Now;
                     importo.DataCreaz = DateTime.Now;
