@@ -576,7 +576,7 @@ namespace DueImportXMLPrimaNota
             {
                 if (cn.State == ConnectionState.Closed)
                     cn.Open();
-                var id = 0;
+                var righeInserite = 0;
 
 
                 using (var db = new DataClassesDueDataContext(_connectionString))
@@ -587,7 +587,7 @@ namespace DueImportXMLPrimaNota
                         {
                             // Ids come from GetNewIdLazy on a separate data context, so each row
                             // gets its own id without a submit in between.
-                            var idTemp = db.GetNewIdLazy("tabPrimaNota_Dettagli", "ID");
+                            var idLinea = db.GetNewIdLazy("tabPrimaNota_Dettagli", "ID");
                             cmd.CommandText = "INSERT INTO tabPrimaNota_Dettagli" +
                                               " ( " +
                                               "  [ID] " +
@@ -617,7 +617,7 @@ namespace DueImportXMLPrimaNota
 
 
                             cmd.Parameters.Add("@ID", SqlDbType.Int);
-                            cmd.Parameters["@ID"].Value = idTemp;
+                            cmd.Parameters["@ID"].Value = idLinea;
                             cmd.Parameters.Add("@idTestata", SqlDbType.Int);
                             cmd.Parameters["@idTestata"].Value = idPrimaNota;
                             cmd.Parameters.Add("@NumeroLinea", SqlDbType.Int);
@@ -686,7 +686,7 @@ namespace DueImportXMLPrimaNota
                             // Lines already written stay in the table.
                             try
                             {
-                                id = cmd.ExecuteNonQuery();
+                                righeInserite = cmd.ExecuteNonQuery();
                             }
                             catch (Exception)
                             {
@@ -695,7 +695,7 @@ namespace DueImportXMLPrimaNota
 
                             // ExecuteNonQuery returns the number of affected rows. Zero stops all
                             // remaining lines.
-                            if (id <= 0)
+                            if (righeInserite <= 0)
                                 return;
 
                             //=============================================tabPrimaNota_Dettagli sconto maggiorazioni
@@ -726,7 +726,7 @@ namespace DueImportXMLPrimaNota
                                     cmdSconto.Parameters["@idTestata"].Value = idPrimaNota;
                                     cmdSconto.Parameters.Add("@idRiferimento", SqlDbType.Int);
                                     // Links the discount row to the line row inserted just above.
-                                    cmdSconto.Parameters["@idRiferimento"].Value = idTemp;
+                                    cmdSconto.Parameters["@idRiferimento"].Value = idLinea;
                                     cmdSconto.Parameters.Add("@NumeroLinea", SqlDbType.Int);
                                     cmdSconto.Parameters["@NumeroLinea"].Value = linea.NumeroLinea;
                                     cmdSconto.Parameters.Add("@Riga_ScontoMaggiorazione_Tipo", SqlDbType.NVarChar);
@@ -744,9 +744,9 @@ namespace DueImportXMLPrimaNota
 
                                     // Unlike the line insert, an exception here escapes and is
                                     // swallowed by the caller.
-                                    id = cmdSconto.ExecuteNonQuery();
+                                    righeInserite = cmdSconto.ExecuteNonQuery();
 
-                                    if (id <= 0)
+                                    if (righeInserite <= 0)
                                         return;
                                 }
                             }
@@ -779,7 +779,7 @@ namespace DueImportXMLPrimaNota
                                     cmdDati.Parameters["@idTestata"].Value = idPrimaNota;
                                     cmdDati.Parameters.Add("@idRiferimento", SqlDbType.Int);
                                     // Links the management data row to its parent line row.
-                                    cmdDati.Parameters["@idRiferimento"].Value = idTemp;
+                                    cmdDati.Parameters["@idRiferimento"].Value = idLinea;
                                     cmdDati.Parameters.Add("@NumeroLinea", SqlDbType.Int);
                                     cmdDati.Parameters["@NumeroLinea"].Value = linea.NumeroLinea;
                                     cmdDati.Parameters.Add("@Riga_AltriDatiGestionali_TipoDato", SqlDbType.NVarChar);
@@ -795,9 +795,9 @@ namespace DueImportXMLPrimaNota
                                         if (param.Value == null) param.Value = DBNull.Value;
                                     }
 
-                                    id = cmdDati.ExecuteNonQuery();
+                                    righeInserite = cmdDati.ExecuteNonQuery();
 
-                                    if (id <= 0)
+                                    if (righeInserite <= 0)
                                         return;
                                 }
                             }
