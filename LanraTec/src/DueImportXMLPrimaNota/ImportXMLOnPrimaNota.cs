@@ -911,13 +911,13 @@ namespace DueImportXMLPrimaNota
                 if (c.State == ConnectionState.Closed)
                     c.Open();
 
-                var g = "";
+                var txtSql = "";
                 int? result = 0;
                 using (var cmd = c.CreateCommand())
                 {
-                    g = "SELECT count(1) FROM W_SCHEMA_CAMPI_2  WHERE tablename = 'tabCausaliContabili' and columnname IN ('CodiceTipoDocumentoFE')";
+                    txtSql = "SELECT count(1) FROM W_SCHEMA_CAMPI_2  WHERE tablename = 'tabCausaliContabili' and columnname IN ('CodiceTipoDocumentoFE')";
                     cmd.CommandType = CommandType.Text;
-                    cmd.CommandText = g;
+                    cmd.CommandText = txtSql;
                     // The count comes back as int. A null result is not 0, so the lookup query
                     // below would still run.
                     result = cmd.ExecuteScalar() as int?;
@@ -930,9 +930,9 @@ namespace DueImportXMLPrimaNota
 
                 using (var cmd = c.CreateCommand())
                 {
-                    g = "SELECT TOP 1 ID, Descrizione FROM tabCausaliContabili WHERE CodiceTipoDocumentoFE = @tipoDocumento";
+                    txtSql = "SELECT TOP 1 ID, Descrizione FROM tabCausaliContabili WHERE CodiceTipoDocumentoFE = @tipoDocumento";
                     cmd.CommandType = CommandType.Text;
-                    cmd.CommandText = g;
+                    cmd.CommandText = txtSql;
                     cmd.Parameters.Add("@tipoDocumento", SqlDbType.NVarChar);
                     cmd.Parameters["@tipoDocumento"].Value = (object)tipoDocumento ?? DBNull.Value;
                     var rd = cmd.ExecuteReader();
