@@ -631,12 +631,12 @@ namespace DueImportXMLPrimaNota
                             prmCodiceEAN.Value = "";
                             // An EAN code goes to Barcode, keeping the last one found. Of the
                             // other codes, only the first is kept as the article code.
-                            foreach (var icod in linea.CodiceArticolo)
+                            foreach (var codice in linea.CodiceArticolo)
                             {
-                                if (icod.CodiceTipo == "EAN")
-                                    prmCodiceEAN.Value = icod.CodiceValore;
+                                if (codice.CodiceTipo == "EAN")
+                                    prmCodiceEAN.Value = codice.CodiceValore;
                                 else if (string.IsNullOrEmpty(prmCodiceArticolo.Value.ToString()))
-                                    prmCodiceArticolo.Value = icod.CodiceValore;
+                                    prmCodiceArticolo.Value = codice.CodiceValore;
                             }
 
                             cmd.Parameters.Add("@Descrizione", SqlDbType.NVarChar);
