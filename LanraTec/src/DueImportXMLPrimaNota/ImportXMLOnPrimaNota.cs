@@ -442,11 +442,10 @@ namespace DueImportXMLPrimaNota
                         prm.DenominazioneConto = prm.DenominazioneConto.Substring(0, 50);
                     }
 
-                    var idImputazione = contoCasuale.IdImputazione;
                     // IdImputazione decides the amount: 1 is the document total, 2 the sum of
                     // taxable amounts, 3 the sum of VAT, 0 a zero line. Any other value aborts the
                     // invoice.
-                    switch (idImputazione)
+                    switch (contoCasuale.IdImputazione)
                     {
                         case 1:
                             prm.Importo = testata.TotaleImporto;
