@@ -564,8 +564,8 @@ namespace DueImportXMLPrimaNota
                     {Connection = cn};
                 var exist = checkTable.ExecuteReader();
                 checkTable.Dispose();
-                // The reader is checked after its connection is disposed at the end of the block.
-                // HasRows is read before that happens.
+                // The reader is checked after its command is disposed. Its connection is disposed at
+                // the end of the block, after HasRows is read.
                 if (!exist.HasRows)
                     return;
             }
