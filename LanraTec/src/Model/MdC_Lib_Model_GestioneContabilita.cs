@@ -1101,7 +1101,7 @@ namespace Model
         }
 
         /// <summary>
-        /// This property is spelled with a lowercase d, unlike DataAgg in the other tables. The
+        /// This property is spelled with a lowercase d, unlike DataAgg elsewhere in this file. The
         /// literal sent on change matches this spelling, so listeners must use it.
         /// </summary>
         [global::System.Data.Linq.Mapping.ColumnAttribute(Storage = "_dataAgg", DbType = "DateTime")]
