@@ -322,4 +322,3 @@ namespace Model
 		private static PropertyChangingEventArgs emptyChangingEventArgs = new PropertyChangingEventArgs(String.Empty);
 	}
 }
-#pragma warning restore 1591

@@ -709,4 +709,3 @@ namespace Model
 		private static PropertyChangingEventArgs emptyChangingEventArgs = new PropertyChangingEventArgs(String.Empty);
 	}
 }
-#pragma warning restore 1591
