@@ -32,11 +32,11 @@ namespace LanraTec.Example
 
             ParameterInfo[] parametri = metodo.GetParameters();
             object[] valori = new object[parametri.Length];
-            int a = 1;
+            int prossimo = 1;
             for (int i = 0; i < parametri.Length; i++)
             {
                 Type t = parametri[i].ParameterType.IsByRef ? parametri[i].ParameterType.GetElementType() : parametri[i].ParameterType;
-                if (parametri[i].IsOut || a >= args.Length)
+                if (parametri[i].IsOut || prossimo >= args.Length)
                 {
                     if (!parametri[i].IsOut && !parametri[i].ParameterType.IsByRef)
                     {
@@ -46,7 +46,7 @@ namespace LanraTec.Example
                     valori[i] = t == typeof(string) ? "" : (t.IsValueType ? Activator.CreateInstance(t) : null);
                     continue;
                 }
-                valori[i] = Converti(args[a++], t);
+                valori[i] = Converti(args[prossimo++], t);
             }
 
             object risultato = metodo.Invoke(com, valori);

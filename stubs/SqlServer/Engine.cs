@@ -348,14 +348,14 @@ CREATE VIEW IF NOT EXISTS ""INFORMATION_SCHEMA.COLUMNS"" AS SELECT 'DUE' AS TABL
         // ---------------- procedures ----------------
 
         static readonly string[] GetNewIdParams = { "@schemaname", "@tablename", "@columnname", "@checkconflictonsourcetable", "@newid" };
-        static readonly string[] CccParams = { "@schemaname", "@tablename", "@columnname", "@datatype", "@nullability", "@defaultvalue",
+        static readonly string[] ConditionallyCreateColumnParams = { "@schemaname", "@tablename", "@columnname", "@datatype", "@nullability", "@defaultvalue",
             "@defaultconstraintname", "@addifmissing", "@withvalues", "@collation", "@checkexpression" };
 
         void Proc(ExecStmt x, Dictionary<string, Param> env)
         {
             string name = x.Proc.Contains('.') ? x.Proc : "dbo." + x.Proc;
             string[] names = name.Equals("dbo.GetNewId", StringComparison.OrdinalIgnoreCase) ? GetNewIdParams
-                : name.Equals("due_utils.ConditionallyCreateColumn", StringComparison.OrdinalIgnoreCase) ? CccParams : null;
+                : name.Equals("due_utils.ConditionallyCreateColumn", StringComparison.OrdinalIgnoreCase) ? ConditionallyCreateColumnParams : null;
             if (names == null) throw new SqlError(2812, $"Could not find stored procedure '{x.Proc}'.");
             var a = new object[names.Length];
             var outVar = new string[names.Length];
