@@ -15,7 +15,7 @@ namespace LanraTec.Tests
         private const string Formato = "FatturaElettronicaHeader.DatiTrasmissione.FormatoTrasmissione";
 
         /// <summary>A catalogue file with these entries (JSON objects) and schema version.</summary>
-        private static string Catalogo(string voci, int versione = 1, string luoghi = "")
+        private static string Catalogo(string voci, int versione = TraduttoreErroriFE.VersioneSchemaSupportata, string luoghi = "")
         {
             string path = Path.Combine(StandIn.TempDir(), "ErroriFE.json");
             File.WriteAllText(path, "{\"versioneSchema\":" + versione + ",\"luoghi\":[" + luoghi + "],\"voci\":[" + voci + "]}");
