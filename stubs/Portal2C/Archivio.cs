@@ -1,6 +1,6 @@
 // Stand-in for the 2C Solutions portal, used because the real portal cannot be reached here.
 // Storage in <dataDir>: inbox/ = received invoices (.xml / .xml.p7m dropped there by the user),
-// sent/ = invoices sent through the portal (<IdSdi>.xml + sent/index.txt: IdSdi, send date, e-mail, flag),
+// sent/ = invoices sent through the portal (<IdSdi>.xml or .xml.p7m + sent/index.txt: IdSdi, send date, e-mail, e-mail flag, file name),
 // idsdi.txt = last IdSdi given, inbox-idsdi.txt = IdSdi given to each inbox file, crediti.log = used credits.
 
 using System;
