@@ -101,7 +101,7 @@ namespace LanraTec.Tests
             Assert.EndsWith("; voce BUONA]", TraduttoreErroriFE.ComponiEsito(new[] { Errore("P", "C", "v") }, null, catalogo));
             Assert.Equal("voce VUOTA: problema mancante", Assert.Single(TraduttoreErroriFE.CaricaCatalogo(catalogo).Scartate));
 
-            // The test runner shadow-copies LanraTec.dll, so the shipped file is taken from the output folder.
+            // The shipped file, copied beside LanraTec.dll into the test output folder.
             var fornito = TraduttoreErroriFE.CaricaCatalogo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, TraduttoreErroriFE.NomeCatalogo));
             Assert.Null(fornito.Problema);
             Assert.Empty(fornito.Scartate);
